@@ -278,6 +278,32 @@ namespace FenvaBex
             }
         }
 
+        private void Say(string message)
+        {
+            status.Text = message;
+        }
+
+        /// <summary>
+        /// Milliseconds as mm:ss, e.g. 205000 gives "03:25". A negative value gives "00:00".
+        /// </summary>
+        private static string Format(int milliseconds)
+        {
+            int seconds = Math.Max(0, milliseconds) / 1000;
+            return (seconds / 60).ToString("00") + ":" + (seconds % 60).ToString("00");
+        }
+
+        /// <summary>
+        /// The MIX TIME item text for a value: 0 gives "0 sec", 2.5 gives "2.5 sec".
+        /// </summary>
+        private static string FormatMixTime(double seconds)
+        {
+            return seconds.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + " sec";
+        }
+
+        private static string Safe(string value)
+        {
+            return value == null ? string.Empty : value.ToLowerInvariant();
+        }
 
         private void ApplyLoadedSettingsToUi()
         {

@@ -15,39 +15,6 @@ namespace FenvaBex
 {
     public sealed partial class MainForm : Form
     {
-        private const string AutoCueModeSafeAuto = "SAFE_AUTO";
-        private readonly AudioEngine audio;
-        private readonly MonitorAudioPlayer monitorAudio;
-        private readonly AutoCueService autoCue;
-        private readonly HashSet<string> unavailableAutoFiles;
-        private List<Song> songs;
-        private List<ScheduleRule> scheduleRules;
-        private List<SpotItem> spots;
-        private List<SpotScheduleItem> spotSchedules;
-        private List<ProgramListItem> programLists;
-        private List<ProgramScheduleItem> programSchedules;
-        private List<string> categories;
-        private List<PlaylistTrack> history;
-        private BindingList<PlaylistTrack> queue;
-        private AutoDjSettings autoDjSettings;
-        private MonitorSettings monitorSettings;
-        private string commercialSpotMode;
-        private TextBox search;
-        private ComboBox categoryFilter;
-        private Label songA;
-        private Label songB;
-        private Timer fadeTimer;
-        private Song loadedA;
-        private Song loadedB;
-        private PlaylistTrack currentTrack;
-        private string activeDeck;
-        private string nextDeck;
-        private string librarySort;
-        private bool fading;
-        private bool autoCueScanning;
-        private bool librarySortDescending;
-        private DateTime currentTrackStartedAt;
-
         private void RelinkMissingSongs(object sender, EventArgs e)
         {
             List<Song> missing = MissingMusicSongs().ToList();
@@ -876,6 +843,24 @@ namespace FenvaBex
                 Say("AUTO CUE finished: " + summary.Ok + " OK, " + summary.Failed + " skipped");
             };
             worker.RunWorkerAsync();
+        }
+
+        /// <summary>
+        /// One scanned song, passed from the scan worker to the UI thread.
+        /// </summary>
+        private sealed class AutoCueProgress
+        {
+            public Song Song { get; set; }
+            public AutoCueResult Result { get; set; }
+            public int Index { get; set; }
+            public int Total { get; set; }
+        }
+
+        private sealed class AutoCueSummary
+        {
+            public int Ok { get; set; }
+            public int Failed { get; set; }
+            public string Reason { get; set; }
         }
     }
 }

@@ -800,6 +800,16 @@ namespace FenvaBex
             return String.Join(" ", builder.ToString().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
         }
 
+        private static string NormalizeTitleText(string value)
+        {
+            return NormalizeScheduleText(value);
+        }
+
+        private static string TrackTitleKey(string artist, string title)
+        {
+            return AutoQueueService.TrackTitleKey(artist, title);
+        }
+
         private void CheckProgramSchedules(DateTime now)
         {
             if (programSchedules == null || programSchedules.Count == 0 || programLists == null || programLists.Count == 0)

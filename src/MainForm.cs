@@ -54,6 +54,17 @@ namespace FenvaBex
         /// control's repainting.
         /// </summary>
         private const int WmSetRedraw = 0x000B;
+        /// <summary>
+        /// How long before the last spot of a break ends the broadcast standby is prepared.
+        /// </summary>
+        private const int BroadcastReturnStandbyLeadMilliseconds = 5000;
+        private static readonly Color Green = Color.FromArgb(0, 138, 80);
+        private static readonly Color Red = Color.FromArgb(178, 32, 40);
+        private static readonly Color Blue = Color.FromArgb(22, 96, 165);
+        private static readonly Color Gray = Color.FromArgb(64, 78, 96);
+        private static readonly Color QueueDarkBlue = Color.FromArgb(7, 24, 41);
+        private static readonly Color QueueDarkBlueHeader = Color.FromArgb(22, 68, 105);
+        private static readonly Color QueueDarkBlueAlt = Color.FromArgb(13, 39, 64);
 
         private readonly RadioDatabase database;
         private readonly AudioEngine audio;

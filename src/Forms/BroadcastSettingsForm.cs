@@ -45,7 +45,7 @@ namespace FenvaBex.Forms
                     StopHour = settings.StopHour,
                     StopMinute = settings.StopMinute,
                     StartTime = settings.StartTime,
-                    StopTime = settings.StopTime,
+                    EndTime = settings.EndTime,
                     Days = settings.Days == null ? new List<DayOfWeek>() : new List<DayOfWeek>(settings.Days)
                 };
 
@@ -201,7 +201,7 @@ namespace FenvaBex.Forms
             saveButton.BackColor = Color.Black;
             saveButton.ForeColor = Color.FromArgb(255, 205, 0);
             // Start falls back to 10:00 and stop to the current time when no item is selected.
-            // StartTime and StopTime are rebuilt from the clamped numbers, for example 9 and 5
+            // StartTime and EndTime are rebuilt from the clamped numbers, for example 9 and 5
             // give "09:05".
             saveButton.Click += delegate
             {
@@ -214,7 +214,7 @@ namespace FenvaBex.Forms
                 Settings.StopHour = AsHour(stopHourBox.SelectedItem, DateTime.Now.Hour);
                 Settings.StopMinute = AsMinute(stopMinuteBox.SelectedItem, DateTime.Now.Minute);
                 Settings.StartTime = Pad(Settings.StartHour) + ":" + Pad(Settings.StartMinute);
-                Settings.StopTime = Pad(Settings.StopHour) + ":" + Pad(Settings.StopMinute);
+                Settings.EndTime = Pad(Settings.StopHour) + ":" + Pad(Settings.StopMinute);
                 // Days are rebuilt from the boxes in Monday-to-Sunday order. With none checked the
                 // list is empty.
                 Settings.Days.Clear();

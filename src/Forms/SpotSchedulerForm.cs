@@ -12,7 +12,7 @@ namespace FenvaBex.Forms
         /// The spot pool is copied on entry, and only that copy is handed back as Spots on save.
         /// </summary>
         private readonly List<SpotItem> spotPool;
-        private List<SpotSchedule> scheduleRows;
+        private List<SpotScheduleItem> scheduleRows;
         private readonly DataGridView grid;
         private readonly BindingSource gridSource = new BindingSource();
         private readonly ComboBox defaultMinuteBox;
@@ -20,21 +20,21 @@ namespace FenvaBex.Forms
         private readonly CheckBox cancelIfNextTrackWouldStartBox;
         private bool loading;
 
-        public SpotSchedulerForm(List<SpotItem> spotPool, List<SpotSchedule> schedules)
+        public SpotSchedulerForm(List<SpotItem> spotPool, List<SpotScheduleItem> schedules)
         {
             this.spotPool = CloneSpots(spotPool);
-            scheduleRows = new List<SpotSchedule>();
+            scheduleRows = new List<SpotScheduleItem>();
             // Schedule rows are copied field by field, so cancelling leaves the caller's rows
-            // unchanged, and null rows are skipped. A new SpotSchedule field must be added here
+            // unchanged, and null rows are skipped. A new SpotScheduleItem field must be added here
             // too.
-            foreach (SpotSchedule row in schedules ?? new List<SpotSchedule>())
+            foreach (SpotScheduleItem row in schedules ?? new List<SpotScheduleItem>())
             {
                 if (row == null)
                 {
                     continue;
                 }
 
-                SpotSchedule copy = new SpotSchedule();
+                SpotScheduleItem copy = new SpotScheduleItem();
                 copy.Enabled = row.Enabled;
                 copy.Day = row.Day;
                 copy.Hour = row.Hour;
@@ -220,7 +220,7 @@ namespace FenvaBex.Forms
                 }
 
                 string value = AsMinute(defaultMinuteBox.Text);
-                foreach (SpotSchedule row in scheduleRows)
+                foreach (SpotScheduleItem row in scheduleRows)
                 {
                     row.Minute = value;
                 }
@@ -295,7 +295,7 @@ namespace FenvaBex.Forms
 
         public List<SpotItem> Spots { get; private set; }
 
-        public List<SpotSchedule> Schedules { get; private set; }
+        public List<SpotScheduleItem> Schedules { get; private set; }
 
         private static List<SpotItem> CloneSpots(List<SpotItem> source)
         {
@@ -338,7 +338,7 @@ namespace FenvaBex.Forms
         /// <summary>
         /// Returns the same list the grid edits, not a copy.
         /// </summary>
-        private List<SpotSchedule> BuildSchedulesFromGrid()
+        private List<SpotScheduleItem> BuildSchedulesFromGrid()
         {
             return scheduleRows;
         }

@@ -312,7 +312,7 @@ namespace FenvaBex.Services
             return days >= 0 && days <= NewEntryPriorityDays;
         }
 
-        private static string TrackTitleKey(string artist, string title)
+        internal static string TrackTitleKey(string artist, string title)
         {
             string key = NormalizeText(artist) + "|" + NormalizeText(title);
             // When both parts are blank the key is empty, and callers then fall back to the file

@@ -415,7 +415,7 @@ namespace FenvaBex.Services
 
         private static string BuildPcId()
         {
-            string root = Path.GetPathRoot(Environment.SystemDirectory);
+            string root = Path.GetPathRoot(string.IsNullOrEmpty(Environment.SystemDirectory) ? Path.DirectorySeparatorChar.ToString() : Environment.SystemDirectory);
             string raw = Environment.MachineName + "|" +
                          Environment.OSVersion.VersionString + "|" +
                          Environment.ProcessorCount + "|" +
