@@ -153,6 +153,27 @@ namespace FenvaBex
             }
         }
 
+        /// <summary>
+        /// The same file list a folder import takes: ADD SONGS' extensions, subfolders included.
+        /// </summary>
+        private IEnumerable<string> EnumerateAudioFiles(string folder)
+        {
+            return MusicImportService.EnumerateAudioFiles(folder);
+        }
+
+        /// <summary>
+        /// Library songs outside SPOTS whose file is gone, blank names included.
+        /// </summary>
+        private IEnumerable<Song> MissingMusicSongs()
+        {
+            return songs.Where(song => song != null && !RadioCategories.IsSpots(song.Category) && !SafeFileExists(song.FileName));
+        }
+
+        private IEnumerable<SpotItem> MissingSpots()
+        {
+            return (spots ?? new List<SpotItem>()).Where(spot => spot != null && !SafeFileExists(spot.FileName));
+        }
+
         private Dictionary<string, List<string>> BuildRelinkIndex(string folder, out int scanned)
         {
             Dictionary<string, List<string>> index = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
@@ -485,9 +506,16 @@ namespace FenvaBex
                 return;
             }
 
+            // As for single tracks, decks and queue entries holding the category's files are
+            // released before the songs leave the library.
+            List<string> removedFiles = songs.Where(song => RadioCategories.Same(song.Category, category)).Select(song => song.FileName).ToList();
+            ReleaseAudioReferencesForFiles(removedFiles);
+            RemoveQueueTracksForFiles(removedFiles);
             int removed = songs.RemoveAll(song => RadioCategories.Same(song.Category, category));
             SaveLibrary();
             RefreshLibrary();
+            RenumberQueue();
+            RefreshQueue();
             Say("Removed " + removed + " tracks from " + category);
         }
 

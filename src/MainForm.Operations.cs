@@ -643,6 +643,37 @@ namespace FenvaBex
             return ShouldHoldSpotUntilCurrentTrackEnds(queue[0], false);
         }
 
+        /// <summary>
+        /// While a spot plays on the active deck, the banner above the queue shows its title and
+        /// blinks between two greens every 500 ms. Otherwise it is hidden.
+        /// </summary>
+        private void UpdateSpotOnAirBanner(DateTime now)
+        {
+            if (spotOnAirBanner == null)
+                return;
+
+            bool spotOnAir = IsSpotTrack(currentTrack) && IsDeckOnAir(activeDeck);
+            if (!spotOnAir)
+            {
+                if (spotOnAirBanner.Visible)
+                    spotOnAirBanner.Visible = false;
+                return;
+            }
+
+            if (now >= nextSpotBlink)
+            {
+                spotBlinkOn = !spotBlinkOn;
+                nextSpotBlink = now.AddMilliseconds(500);
+            }
+
+            string text = "SPOT ON AIR: " + (currentTrack.Title ?? String.Empty);
+            if (!String.Equals(spotOnAirBanner.Text, text, StringComparison.Ordinal))
+                spotOnAirBanner.Text = text;
+            spotOnAirBanner.BackColor = spotBlinkOn ? Green : Color.FromArgb(0, 82, 48);
+            if (!spotOnAirBanner.Visible)
+                spotOnAirBanner.Visible = true;
+        }
+
         private bool IsQueuedSpotDueNow(PlaylistTrack track, DateTime now)
         {
             TimeSpan spotTime;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
+using FenvaBex.Data;
 using FenvaBex.Models;
 
 namespace FenvaBex.Forms
@@ -28,93 +29,9 @@ namespace FenvaBex.Forms
             box.BackColor = Theme.Panel;
             box.ForeColor = Theme.Text;
             box.Font = Theme.MonoFont;
-            // This is fixed text and does not query the database, so it has to be updated by hand
-            // when the schema changes.
-            box.Text =
-@"
-CREATE TABLE IF NOT EXISTS Artists (
-    Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    Name TEXT NOT NULL UNIQUE
-);
-
-CREATE TABLE IF NOT EXISTS Songs (
-    Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    Artist TEXT NOT NULL,
-    Title TEXT NOT NULL,
-    Category TEXT NOT NULL,
-    Rotation TEXT NOT NULL,
-    Year INTEGER,
-    BPM INTEGER,
-    FileName TEXT NOT NULL
-);
-
-CREATE TABLE IF NOT EXISTS PlaylistItems (
-    Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    SongId INTEGER NOT NULL,
-    Position INTEGER NOT NULL,
-    StartTime TEXT,
-    Player TEXT,
-    FOREIGN KEY (SongId) REFERENCES Songs(Id)
-);
-
-CREATE TABLE IF NOT EXISTS Spots (
-    Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    Client TEXT,
-    Title TEXT NOT NULL,
-    Category TEXT,
-    FileName TEXT NOT NULL
-);
-
-CREATE TABLE IF NOT EXISTS PlayHistory (
-    Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    SongId INTEGER NOT NULL,
-    PlayedAt TEXT NOT NULL,
-    Player TEXT,
-    FOREIGN KEY (SongId) REFERENCES Songs(Id)
-);
-
-CREATE TABLE IF NOT EXISTS Settings (
-    Key TEXT PRIMARY KEY,
-    Value TEXT NOT NULL
-);
-
-CREATE TABLE IF NOT EXISTS Clients (
-    Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    Name TEXT NOT NULL,
-    Contact TEXT
-);
-
-CREATE TABLE IF NOT EXISTS SpotSchedules (
-    Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    SpotId INTEGER NOT NULL,
-    DayOfWeek INTEGER NOT NULL,
-    Hour INTEGER NOT NULL,
-    Minute INTEGER NOT NULL,
-    FOREIGN KEY (SpotId) REFERENCES Spots(Id)
-);
-
-CREATE TABLE IF NOT EXISTS SpotLog (
-    Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    SpotId INTEGER NOT NULL,
-    PlayedAt TEXT NOT NULL,
-    Status TEXT NOT NULL,
-    FOREIGN KEY (SpotId) REFERENCES Spots(Id)
-);
-
-CREATE TABLE IF NOT EXISTS ClockTemplates (
-    Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    Name TEXT NOT NULL,
-    Hour INTEGER NOT NULL
-);
-
-CREATE TABLE IF NOT EXISTS ClockTemplateItems (
-    Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    TemplateId INTEGER NOT NULL,
-    Position INTEGER NOT NULL,
-    ItemType TEXT NOT NULL,
-    Category TEXT,
-    FOREIGN KEY (TemplateId) REFERENCES ClockTemplates(Id)
-);";
+            // This shows the schema text RadioDatabase runs when it opens the file, not the tables
+            // read from the file itself.
+            box.Text = RadioDatabase.Schema;
 
             Controls.Add(box);
         }
@@ -466,7 +383,7 @@ CREATE TABLE IF NOT EXISTS ClockTemplateItems (
             return box;
         }
 
-        private ComboBox AddCombo(TableLayoutPanel table, string labelText, int row, string[] values)
+        internal static ComboBox AddCombo(TableLayoutPanel table, string labelText, int row, string[] values)
         {
             AddLabel(table, labelText, row);
             ComboBox combo = new ComboBox();
@@ -493,7 +410,7 @@ CREATE TABLE IF NOT EXISTS ClockTemplateItems (
             return value;
         }
 
-        private void AddLabel(TableLayoutPanel table, string text, int row)
+        internal static void AddLabel(TableLayoutPanel table, string text, int row)
         {
             // Adds one 38px row style per call, so the styles line up with the rows only while
             // each field is added once, in row order.
@@ -507,7 +424,7 @@ CREATE TABLE IF NOT EXISTS ClockTemplateItems (
             table.Controls.Add(label, 0, row);
         }
 
-        private Button CreateButton(string text, Color color)
+        internal static Button CreateButton(string text, Color color)
         {
             Button button = new Button();
             button.Text = text;

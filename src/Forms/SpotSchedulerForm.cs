@@ -35,6 +35,13 @@ namespace FenvaBex.Forms
                 }
 
                 SpotScheduleItem copy = new SpotScheduleItem();
+                copy.Id = row.Id;
+                copy.SpotId = row.SpotId;
+                copy.SpotTitle = row.SpotTitle;
+                copy.PlayOrder = row.PlayOrder;
+                copy.StartDate = row.StartDate;
+                copy.EndDate = row.EndDate;
+                copy.LastQueuedDate = row.LastQueuedDate;
                 copy.Enabled = row.Enabled;
                 copy.Day = row.Day;
                 copy.Hour = row.Hour;
@@ -63,6 +70,10 @@ namespace FenvaBex.Forms
                 copy.NowPlaying = row.NowPlaying;
                 copy.LoopExact = row.LoopExact;
                 copy.PriID = row.PriID;
+                copy.Random = row.Random;
+                copy.PlayNow = row.PlayNow;
+                copy.CheckOnMinute = row.CheckOnMinute;
+                copy.Count = row.Count;
                 scheduleRows.Add(copy);
             }
 
@@ -147,6 +158,8 @@ namespace FenvaBex.Forms
             grid.DataSource = gridSource;
             // Conversion errors in cells are swallowed instead of raising the grid's error dialog.
             grid.DataError += Grid_DataError;
+            grid.RowsAdded += Grid_RowsAdded;
+            grid.CurrentCellDirtyStateChanged += Grid_CurrentCellDirtyStateChanged;
             SetAllColumnNoSort();
 
             Panel buttons = new Panel();
@@ -308,6 +321,10 @@ namespace FenvaBex.Forms
                 }
 
                 SpotItem copy = new SpotItem();
+                copy.Id = spot.Id;
+                copy.Client = spot.Client;
+                copy.Title = spot.Title;
+                copy.Active = spot.Active;
                 copy.Position = spot.Position;
                 copy.Enabled = spot.Enabled;
                 copy.Day = spot.Day;
@@ -379,17 +396,44 @@ namespace FenvaBex.Forms
 
         private void AddCheckColumn(string name, string header)
         {
-            return;
+            DataGridViewCheckBoxColumn column = new DataGridViewCheckBoxColumn();
+            column.Name = name;
+            column.HeaderText = header;
+            column.DataPropertyName = name;
+            column.AutoSizeMode = DataGridViewAutoSizeColumnMode.ColumnHeader;
+            column.SortMode = DataGridViewColumnSortMode.NotSortable;
+            column.DefaultCellStyle.BackColor = Color.Black;
+            column.DefaultCellStyle.ForeColor = Color.White;
+            grid.Columns.Add(column);
         }
 
         private void AddTextColumn(string name, string header, bool readOnly)
         {
-            return;
+            DataGridViewTextBoxColumn column = new DataGridViewTextBoxColumn();
+            column.Name = name;
+            column.HeaderText = header;
+            column.DataPropertyName = name;
+            column.ReadOnly = readOnly;
+            column.SortMode = DataGridViewColumnSortMode.NotSortable;
+            column.DefaultCellStyle.BackColor = Color.Black;
+            column.DefaultCellStyle.ForeColor = Color.White;
+            grid.Columns.Add(column);
         }
 
         private void AddFillTextColumn(string name, string header, bool readOnly, float fill, int minWidth)
         {
-            return;
+            DataGridViewTextBoxColumn column = new DataGridViewTextBoxColumn();
+            column.Name = name;
+            column.HeaderText = header;
+            column.DataPropertyName = name;
+            column.ReadOnly = readOnly;
+            column.FillWeight = fill;
+            column.MinimumWidth = ScaleX(minWidth);
+            column.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
+            column.SortMode = DataGridViewColumnSortMode.NotSortable;
+            column.DefaultCellStyle.BackColor = Color.Black;
+            column.DefaultCellStyle.ForeColor = Color.White;
+            grid.Columns.Add(column);
         }
 
         private void AddButtonColumn(string name, string header, int width)

@@ -1,5 +1,0 @@
-// PLACEHOLDER for issue 4 (import): delete this file once the real classes and members exist.
-using System.Collections.Generic; using FenvaBex.Models;
-namespace FenvaBex.Services { public class MusicImportService { public static string NormalizePath(string p) => p ?? ""; public static Song CreateSongFromFile(string f, int id) => new Song(); public ImportResult ImportFolder(string f, List<Song> s, int n) => new ImportResult(); } public class ImportResult { public List<Song> ImportedSongs = new List<Song>(); } }
-namespace FenvaBex.Forms { public class CategorySelectionForm : System.Windows.Forms.Form { public string SelectedCategory = ""; } public class FolderImportOptionsForm : System.Windows.Forms.Form { public FolderImportOptionsForm(bool b){} public string SelectedFolder = ""; public bool ScanStartEndAfterImport; } }
-namespace FenvaBex { public sealed partial class MainForm { private IEnumerable<string> EnumerateAudioFiles(string f) => new string[0]; private IEnumerable<Song> MissingMusicSongs() => new Song[0]; private IEnumerable<SpotItem> MissingSpots() => new SpotItem[0]; } }

@@ -1,5 +1,0 @@
-// PLACEHOLDER for issue 5 (spots): delete this file once the real classes and members exist.
-using System.Collections.Generic; using FenvaBex.Models;
-namespace FenvaBex.Forms { public class CommercialScheduleForm : System.Windows.Forms.Form { public CommercialScheduleForm(List<SpotItem> a, List<SpotScheduleItem> b, string m){} public string SpotMode = ""; public bool PlayNowRequested; public List<SpotScheduleItem> PlayNowSchedules = new List<SpotScheduleItem>(); }
- public partial class SpotSchedulerForm { private System.Windows.Forms.ComboBox ReverseModeBox = new System.Windows.Forms.ComboBox(); private void RefreshScheduleGrid(){} private SpotScheduleItem CreateDefaultRow() => new SpotScheduleItem(); private void ApplyDefaultValues(SpotScheduleItem r){} private void SetAllColumnNoSort(){} private void ConfigureGridStyle(System.Windows.Forms.DataGridViewCellStyle s){} } }
-namespace FenvaBex { public sealed partial class MainForm { private void UpdateSpotOnAirBanner(System.DateTime now){} } }
