@@ -433,6 +433,7 @@ namespace FenvaBex
             }
             queueGrid.ClearSelection();
             int first = -1;
+            List<int> selected = new List<int>();
             foreach (int index in indexes.Distinct().OrderBy(index => index))
             {
                 // Only rows that hold a queue entry can be selected.
@@ -441,6 +442,7 @@ namespace FenvaBex
                     continue;
                 }
                 queueGrid.Rows[index].Selected = true;
+                selected.Add(index);
                 if (first < 0)
                 {
                     first = index;
@@ -449,6 +451,8 @@ namespace FenvaBex
             if (first >= 0 && queueGrid.Columns.Count > 0)
             {
                 queueGrid.CurrentCell = queueGrid.Rows[first].Cells[0];
+                // Setting CurrentCell selects its row alone, so the other rows are selected again.
+                foreach (int index in selected) queueGrid.Rows[index].Selected = true;
                 // Setting CurrentCell can scroll the grid. The earlier scroll position is restored
                 // afterwards, or the first selected row is scrolled to when none was given (-1).
                 if (firstDisplayed >= 0)

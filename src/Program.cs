@@ -18,7 +18,7 @@ namespace FenvaBex
             using (SplashForm splash = new SplashForm())
             {
                 splash.Show();
-                splash.Refresh();
+                Application.DoEvents();
                 main = new MainForm();
                 splash.Close();
             }

@@ -62,13 +62,6 @@ namespace FenvaBex.Forms
         {
             scheduleGrid = new DataGridView { Dock = DockStyle.Fill };
             Theme.ApplyGrid(scheduleGrid);
-            scheduleGrid.ReadOnly = true;
-            scheduleGrid.AllowUserToAddRows = false;
-            scheduleGrid.AllowUserToDeleteRows = false;
-            scheduleGrid.AllowUserToResizeRows = false;
-            scheduleGrid.MultiSelect = true;
-            scheduleGrid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
-            scheduleGrid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
             scheduleGrid.Columns.Add("Active", "ACTIVE");
             scheduleGrid.Columns.Add("Time", "TIME");
             scheduleGrid.Columns.Add("Days", "DAYS");

@@ -22,8 +22,18 @@ namespace FenvaBex.Forms
         public static readonly Font SectionFont = new Font("Segoe UI Semibold", 9F, FontStyle.Bold);
         public static readonly Font MonoFont = new Font(FontFamily.GenericMonospace, 9F);
 
+        /// <summary>
+        /// A read-only list of whole rows whose columns fill the width by their FillWeight, as the
+        /// main window's grids are.
+        /// </summary>
         public static void ApplyGrid(DataGridView grid)
         {
+            grid.ReadOnly = true;
+            grid.AllowUserToAddRows = false;
+            grid.AllowUserToDeleteRows = false;
+            grid.AllowUserToResizeRows = false;
+            grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
+            grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
             grid.BackgroundColor = Panel;
             grid.BorderStyle = BorderStyle.None;
             grid.EnableHeadersVisualStyles = false;

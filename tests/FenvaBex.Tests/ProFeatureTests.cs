@@ -114,7 +114,7 @@ namespace FenvaBex.Tests
         {
             using (CategoryScheduleForm form = new CategoryScheduleForm(new List<ScheduleRule>()))
             {
-                Click(form, "SAVE");
+                Ui.Click(form, "SAVE");
 
                 Assert.Equal(RadioCategories.All.Select(category => category.ToUpperInvariant()), form.Rules.Select(rule => rule.Category));
                 Assert.All(form.Rules, rule => Assert.Equal(
@@ -141,12 +141,12 @@ namespace FenvaBex.Tests
 
             using (MonitorSettingsForm cancelled = new MonitorSettingsForm(given, devices))
             {
-                Click(cancelled, "CANCEL");
+                Ui.Click(cancelled, "CANCEL");
                 Assert.Same(given, cancelled.Settings);
             }
             using (MonitorSettingsForm form = new MonitorSettingsForm(given, devices.ToList()))
             {
-                Click(form, "OK");
+                Ui.Click(form, "OK");
                 MonitorSettings copy = form.Settings;
                 Assert.NotSame(given, copy);
                 // The device no longer listed is kept under its stored id and name.
@@ -182,27 +182,6 @@ namespace FenvaBex.Tests
                 Assert.Equal("Advanced audio settings are available in AIR PLAY PRO.", Priv.Get<Label>(form, "status").Text);
                 Assert.Same(before, Priv.Get<MonitorSettings>(form, "monitorSettings"));
                 Assert.Equal(library, File.ReadAllBytes(App.LibraryPath));
-            }
-        }
-
-        /// <summary>
-        /// Clicks a button of a dialog that is not shown, as its Click handler sees it.
-        /// </summary>
-        private static void Click(Control parent, string text)
-        {
-            Button button = Descendants(parent).OfType<Button>().Single(candidate => candidate.Text == text);
-            Priv.Call(button, "OnClick", EventArgs.Empty);
-        }
-
-        private static IEnumerable<Control> Descendants(Control parent)
-        {
-            foreach (Control child in parent.Controls)
-            {
-                yield return child;
-                foreach (Control grandChild in Descendants(child))
-                {
-                    yield return grandChild;
-                }
             }
         }
     }

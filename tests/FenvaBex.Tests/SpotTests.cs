@@ -64,7 +64,7 @@ namespace FenvaBex.Tests
                 List<SpotScheduleItem> schedules = Priv.Get<List<SpotScheduleItem>>(main, "spotSchedules");
                 schedules.Add(Schedule(7, "Old", "08:00", "", ""));
 
-                Drive<CommercialScheduleForm>(main, "OpenCommercials", dialog =>
+                Ui.Drive<CommercialScheduleForm>(main, "OpenCommercials", dialog =>
                 {
                     ComboBox spotBox = Priv.Get<ComboBox>(dialog, "spotBox");
                     TextBox timeBox = Priv.Get<TextBox>(dialog, "timeBox");
@@ -89,27 +89,27 @@ namespace FenvaBex.Tests
                     Assert.Equal(9, schedules[2].Id);
                     Assert.Equal("", schedules[2].PlayOrder);
 
-                    Click(dialog, "REMOVE");
+                    Ui.Click(dialog, "REMOVE");
                     Assert.Equal(3, schedules.Count);
                     DataGridView grid = Priv.Get<DataGridView>(dialog, "scheduleGrid");
                     grid.Rows[0].Selected = true;
-                    Click(dialog, "REMOVE");
+                    Ui.Click(dialog, "REMOVE");
                     Assert.Equal(new[] { 8, 9 }, schedules.Select(schedule => schedule.Id));
 
                     Priv.Get<RadioButton>(dialog, "exactTimeButton").Checked = true;
                     grid.Rows[0].Selected = true;
                     grid.Rows[1].Selected = true;
-                    Click(dialog, "PLAY NOW");
+                    Ui.Click(dialog, "PLAY NOW");
                 });
 
                 Assert.Equal("EXACT_TIME", Priv.Get<string>(main, "commercialSpotMode"));
                 Assert.Equal("PLAY NOW: queued 2 spots first", Priv.Get<Label>(main, "status").Text);
                 Assert.Equal(new[] { "Garage", "Bakery" }, Priv.Get<IList<PlaylistTrack>>(main, "queue").Take(2).Select(track => track.Title));
 
-                Drive<CommercialScheduleForm>(main, "OpenCommercials", dialog =>
+                Ui.Drive<CommercialScheduleForm>(main, "OpenCommercials", dialog =>
                 {
                     Assert.True(Priv.Get<RadioButton>(dialog, "exactTimeButton").Checked);
-                    Click(dialog, "PLAY NOW");
+                    Ui.Click(dialog, "PLAY NOW");
                 });
                 Assert.Equal("No commercials selected", Priv.Get<Label>(main, "status").Text);
             }
@@ -123,21 +123,21 @@ namespace FenvaBex.Tests
                 Priv.Set(main, "automatic", false);
                 Priv.Get<List<SpotScheduleItem>>(main, "spotSchedules").Add(Schedule(3, "Bakery", "10:05", "", "1,2"));
 
-                Drive<SpotSchedulerForm>(main, "OpenSpots", form =>
+                Ui.Drive<SpotSchedulerForm>(main, "OpenSpots", form =>
                 {
                     DataGridView grid = Priv.Get<DataGridView>(form, "grid");
                     DataGridViewRow commercial = grid.Rows[0];
                     Assert.Equal(new object[] { true, "1,2", "10", "05", "/spots/bakery.wav" },
                         new[] { "Enabled", "Day", "Hour", "Minute", "File1" }.Select(name => commercial.Cells[name].Value));
 
-                    Click(form, "ADD 1");
+                    Ui.Click(form, "ADD 1");
                     DataGridViewRow row = grid.Rows[grid.Rows.Count - 1];
                     row.Cells["Enabled"].Value = true;
                     row.Cells["Day"].Value = "3";
                     row.Cells["Hour"].Value = "21";
                     row.Cells["Minute"].Value = "7";
                     row.Cells["File1"].Value = "/spots/row.wav";
-                    Click(form, "SAVE");
+                    Ui.Click(form, "SAVE");
                 });
                 Assert.Equal("Spot scheduler saved", Priv.Get<Label>(main, "status").Text);
 
@@ -163,8 +163,8 @@ namespace FenvaBex.Tests
             using (SpotSchedulerForm form = new SpotSchedulerForm(new List<SpotItem> { spot }, schedules))
             {
                 form.Show();
-                Click(form, "ADD 1");
-                Click(form, "SAVE");
+                Ui.Click(form, "ADD 1");
+                Ui.Click(form, "SAVE");
 
                 Assert.Equal(DialogResult.OK, form.DialogResult);
                 SpotItem savedSpot = Assert.Single(form.Spots);
@@ -210,53 +210,6 @@ namespace FenvaBex.Tests
         private static SpotScheduleItem Schedule(int id, string title, string time, string order, string days)
         {
             return new SpotScheduleItem { Id = id, SpotTitle = title, FileName = "/spots/" + title.ToLowerInvariant() + ".wav", Active = true, Time = time, PlayOrder = order, DaysOfWeek = days };
-        }
-
-        private static void Click(Control root, string text)
-        {
-            Button button = All(root).OfType<Button>().Single(control => control.Text == text);
-            button.PerformClick();
-        }
-
-        private static IEnumerable<Control> All(Control root)
-        {
-            foreach (Control child in root.Controls)
-            {
-                yield return child;
-                foreach (Control inner in All(child)) yield return inner;
-            }
-        }
-
-        /// <summary>
-        /// Runs a MainForm handler that shows dialog T modally, and acts on the dialog once it is
-        /// open. MainForm's own timer is stopped first, so no playout tick (and no trial time) runs
-        /// while the dialog's message loop does.
-        /// </summary>
-        private static void Drive<T>(MainForm main, string handler, Action<T> act) where T : Form
-        {
-            Priv.Get<Timer>(main, "timer").Stop();
-            Exception failure = null;
-            using (Timer driver = new Timer { Interval = 50 })
-            {
-                driver.Tick += delegate
-                {
-                    T dialog = Application.OpenForms.OfType<T>().FirstOrDefault(form => form.Visible);
-                    if (dialog == null) return;
-                    driver.Stop();
-                    try
-                    {
-                        act(dialog);
-                    }
-                    catch (Exception ex)
-                    {
-                        failure = ex;
-                    }
-                    if (dialog.Visible) dialog.Close();
-                };
-                driver.Start();
-                Priv.Call(main, handler, null, EventArgs.Empty);
-            }
-            if (failure != null) throw failure;
         }
     }
 }

@@ -2,7 +2,9 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Collections.Generic;
 using System.Text;
+using System.Windows.Forms;
 using FenvaBex;
 
 // MainForm keeps its library file beside the exe and the trial is one per process, so the tests
@@ -82,6 +84,67 @@ namespace FenvaBex.Tests
             Directory.CreateDirectory(folder);
             return folder;
         }
+    }
+
+    /// <summary>
+    /// Drives the window's controls and modal dialogs the way a user's clicks reach them.
+    /// </summary>
+    internal static class Ui
+    {
+            /// <summary>
+            /// Clicks the window's button with this text (the one beside a button named sibling, where
+            /// two share the text), as its Click handler sees it.
+            /// </summary>
+            public static void Click(Control root, string text, string sibling = null)
+            {
+                Press(All(root).OfType<Button>().Single(candidate => candidate.Text == text
+                    && (sibling == null || candidate.Parent.Controls.Cast<Control>().Any(other => other.Text == sibling))));
+            }
+
+            public static void Press(Button button)
+            {
+                Priv.Call(button, "OnClick", EventArgs.Empty);
+            }
+
+            public static IEnumerable<Control> All(Control root)
+            {
+                foreach (Control child in root.Controls)
+                {
+                    yield return child;
+                    foreach (Control inner in All(child)) yield return inner;
+                }
+            }
+
+            /// <summary>
+            /// Runs a MainForm handler that shows dialog T modally and acts on the dialog once it is
+            /// open, with MainForm's timer stopped so no playout tick (and no trial time) runs.
+            /// </summary>
+            public static void Drive<T>(MainForm main, string handler, Action<T> act) where T : Form
+            {
+                Priv.Get<Timer>(main, "timer").Stop();
+                Exception failure = null;
+                using (Timer driver = new Timer { Interval = 50 })
+                {
+                    driver.Tick += delegate
+                    {
+                        T dialog = Application.OpenForms.OfType<T>().FirstOrDefault(form => form.Visible);
+                        if (dialog == null) return;
+                        driver.Stop();
+                        try
+                        {
+                            act(dialog);
+                        }
+                        catch (Exception ex)
+                        {
+                            failure = ex;
+                        }
+                        if (dialog.Visible) dialog.Close();
+                    };
+                    driver.Start();
+                    Priv.Call(main, handler, null, EventArgs.Empty);
+                }
+                if (failure != null) throw failure;
+            }
     }
 
     /// <summary>
