@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using FenvaBex.Controls;
@@ -666,7 +667,10 @@ namespace FenvaBex
                 nextSpotBlink = now.AddMilliseconds(500);
             }
 
-            string text = "SPOT ON AIR: " + (currentTrack.Title ?? String.Empty);
+            // A row made in SPOTS has only its file, so the file name stands in for a missing
+            // title, as on the deck.
+            string title = String.IsNullOrWhiteSpace(currentTrack.Title) ? Path.GetFileNameWithoutExtension(currentTrack.FileName ?? String.Empty) : currentTrack.Title;
+            string text = "SPOT ON AIR: " + title;
             if (!String.Equals(spotOnAirBanner.Text, text, StringComparison.Ordinal))
                 spotOnAirBanner.Text = text;
             spotOnAirBanner.BackColor = spotBlinkOn ? Green : Color.FromArgb(0, 82, 48);
