@@ -65,18 +65,10 @@ namespace FenvaBex.Forms
 
         private static Button CreateButton(string text, int left, Color color)
         {
-            return new Button
-            {
-                Text = text,
-                Left = left,
-                Top = 104,
-                Width = 86,
-                Height = 36,
-                BackColor = color,
-                ForeColor = Color.White,
-                FlatStyle = FlatStyle.Flat,
-                Font = Theme.SectionFont
-            };
+            Button button = SongEditorForm.CreateButton(text, color);
+            button.Left = left;
+            button.Top = 104;
+            return button;
         }
     }
 }

@@ -118,7 +118,9 @@ namespace FenvaBex.Forms
 
         private Button Button(string text, EventHandler click, Color color, int width)
         {
-            var button = new Button { Text = text, Width = width, Height = 32, Margin = new Padding(4), FlatStyle = FlatStyle.Flat, BackColor = color, ForeColor = Color.White, Font = Theme.SectionFont };
+            Button button = SongEditorForm.CreateButton(text, color);
+            button.Width = width;
+            button.Margin = new Padding(4);
             button.Click += click;
             return button;
         }

@@ -92,18 +92,10 @@ namespace FenvaBex.Forms
 
         private static Button CreateButton(string text, int left, int top, Color color)
         {
-            return new Button
-            {
-                Text = text,
-                Left = left,
-                Top = top,
-                Width = 90,
-                Height = 34,
-                BackColor = color,
-                ForeColor = Color.White,
-                FlatStyle = FlatStyle.Flat,
-                Font = Theme.SectionFont
-            };
+            Button button = SongEditorForm.CreateButton(text, color);
+            button.Left = left;
+            button.Top = top;
+            return button;
         }
     }
 }
