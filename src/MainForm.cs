@@ -264,6 +264,14 @@ namespace FenvaBex
                 // before.
                 autoDjSettings = NormalizeAutoDjSettings(autoDjSettings);
             };
+            // A close not yet confirmed (the window's own close button, Alt+F4) asks LOG OUT as
+            // EXIT / LOG OUT does; its Yes sets the flag and closes again, which then goes ahead.
+            FormClosing += delegate(object sender, FormClosingEventArgs e)
+            {
+                if (exitLogoutConfirmed) return;
+                e.Cancel = true;
+                ConfirmExitLogout(sender, e);
+            };
         }
     }
 }
