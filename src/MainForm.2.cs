@@ -232,9 +232,9 @@ namespace FenvaBex {
             FlowLayoutPanel buttons = new FlowLayoutPanel() { Dock = DockStyle.Fill, Height = 55 };
             buttons.Controls.Add(Btn("PLAY", play, Green, 85, 39)); buttons.Controls.Add(Btn("PAUSE", pause, Color.DarkGoldenrod, 85, 39));
             buttons.Controls.Add(Btn("STOP", stop, Red, 85, 39));
-            // Maximum is set before Value in the initializer. TrackBar throws if Value is outside
-            // Minimum..Maximum, so DemoMaxMusicTracks must be at least 80.
-            volume = new TrackBar() { Minimum = 0, Maximum = DemoMaxMusicTracks, Value = 80, TickFrequency = 20, Width = 145 }; buttons.Controls.Add(volume);
+            // Maximum is set before Value in the initializer, because TrackBar throws if Value is
+            // outside Minimum..Maximum. Times 10, the 0..100 range is the deck's 0..1000 volume.
+            volume = new TrackBar() { Minimum = 0, Maximum = 100, Value = 80, TickFrequency = 20, Width = 145 }; buttons.Controls.Add(volume);
             buttonsRow.Controls.Add(buttons, 0, 0);
             buttonsRow.Controls.Add(position, 0, 1);
             player.Controls.Add(buttonsRow);

@@ -112,6 +112,11 @@ namespace FenvaBex
             {
                 return;
             }
+            // One bold font serves every styled row of every refresh.
+            if (queueBoldFont == null)
+            {
+                queueBoldFont = new Font(queueGrid.Font, FontStyle.Bold);
+            }
             // Precedence is spot, then programme, then new entry. A track that matches none keeps
             // the default style of a freshly added row.
             if (IsSpotTrack(track))
@@ -120,7 +125,7 @@ namespace FenvaBex
                 row.DefaultCellStyle.ForeColor = Color.White;
                 row.DefaultCellStyle.SelectionBackColor = Color.FromArgb(0, 190, 86);
                 row.DefaultCellStyle.SelectionForeColor = Color.White;
-                row.DefaultCellStyle.Font = new Font(queueGrid.Font, FontStyle.Bold);
+                row.DefaultCellStyle.Font = queueBoldFont;
                 return;
             }
             if (IsProgramTrack(track))
@@ -129,7 +134,7 @@ namespace FenvaBex
                 row.DefaultCellStyle.ForeColor = Color.White;
                 row.DefaultCellStyle.SelectionBackColor = Color.FromArgb(214, 178, 0);
                 row.DefaultCellStyle.SelectionForeColor = Color.Black;
-                row.DefaultCellStyle.Font = new Font(queueGrid.Font, FontStyle.Bold);
+                row.DefaultCellStyle.Font = queueBoldFont;
                 return;
             }
             if (IsNewEntryQueueTrack(track))
@@ -138,7 +143,7 @@ namespace FenvaBex
                 row.DefaultCellStyle.ForeColor = Color.White;
                 row.DefaultCellStyle.SelectionBackColor = Color.FromArgb(126, 63, 181);
                 row.DefaultCellStyle.SelectionForeColor = Color.White;
-                row.DefaultCellStyle.Font = new Font(queueGrid.Font, FontStyle.Bold);
+                row.DefaultCellStyle.Font = queueBoldFont;
             }
         }
 
@@ -341,13 +346,13 @@ namespace FenvaBex
         {
             int firstDisplayed = GetQueueFirstDisplayedRowIndex();
             // Ascending order moves the upper row of a selected block first, so each lower row
-            // moves into the slot just freed. Rows at index 0 stay put. History-only rows are
-            // excluded.
+            // moves into the slot just freed. A row at index 0 stays put, and so does a row right
+            // below a selected row that stayed. History-only rows are excluded.
             List<int> selected = queueGrid.SelectedRows.Cast<DataGridViewRow>().Select(row => row.Index).Where(index => index < queue.Count).OrderBy(index => index).ToList();
             List<int> selectedAfter = new List<int>();
             foreach (int index in selected)
             {
-                if (index > 0)
+                if (index > 0 && !selectedAfter.Contains(index - 1))
                 {
                     MoveQueueItem(index, index - 1);
                     selectedAfter.Add(index - 1);
@@ -365,12 +370,13 @@ namespace FenvaBex
         {
             int firstDisplayed = GetQueueFirstDisplayedRowIndex();
             // Descending order is the mirror of MoveQueueUp, so the lowest row of a block moves
-            // first. The last queue row stays put.
+            // first. The last queue row stays put, and so does a row right above a selected row
+            // that stayed.
             List<int> selected = queueGrid.SelectedRows.Cast<DataGridViewRow>().Select(row => row.Index).Where(index => index < queue.Count).OrderByDescending(index => index).ToList();
             List<int> selectedAfter = new List<int>();
             foreach (int index in selected)
             {
-                if (index < queue.Count - 1)
+                if (index < queue.Count - 1 && !selectedAfter.Contains(index + 1))
                 {
                     MoveQueueItem(index, index + 1);
                     selectedAfter.Add(index + 1);

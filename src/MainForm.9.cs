@@ -162,9 +162,6 @@ namespace FenvaBex
             if (string.IsNullOrEmpty(activeDeck)) return;
             if (audio.IsPlaying(activeDeck) == false) return;
             SetDeckOutputVolume(activeDeck, 1000);
-            // This direct call leaves the deck at a flat 1000, replacing the guarded value set on
-            // the line before.
-            audio.SetVolume(activeDeck, 1000);
         }
 
         private int ApplyDeckAudioGuard(string deck, int volume)

@@ -112,6 +112,7 @@ namespace FenvaBex
         private bool demoExpiredClosing;
         private DataGridView libraryGrid;
         private DataGridView queueGrid;
+        private Font queueBoldFont;
         private TextBox search;
         private ComboBox categoryFilter;
         private ComboBox mixTimeBox;

@@ -202,9 +202,9 @@ namespace FenvaBex.Audio
             if (string.Equals(player, "BROADCAST", StringComparison.OrdinalIgnoreCase) && this.broadcastHelper != null && this.broadcastHelper.IsLoaded)
             {
                 // The deck scale is 0..1000 and the helper scale is 0..100. Example: 750 becomes
-                // 75. Integer division turns 1..9 into 0, and Play treats a stored 0 as standby.
+                // 75. Integer division turns 1..9 into 0, which is standby here as it is in Play.
                 this.broadcastHelperVolume = Math.Max(0, Math.Min(100, volume / 10));
-                if (volume <= 0)
+                if (this.broadcastHelperVolume <= 0)
                 {
                     this.broadcastHelper.Standby();
                 }
@@ -478,9 +478,9 @@ namespace FenvaBex.Audio
 
         public void CloseAll()
         {
-            // The keys are copied because Close removes entries from deckAliases while the loop
-            // runs. Only keys in deckAliases are visited.
-            foreach (string player in new List<string>(this.deckAliases.Keys))
+            // The keys are copied because Close removes entries from the maps while the loop runs.
+            // MCI aliases, Windows Media Player streams and the BROADCAST helper are all visited.
+            foreach (string player in this.deckAliases.Keys.Concat(this.streamPlayers.Keys).Concat(new[] { "BROADCAST" }).ToList())
             {
                 this.Close(player);
             }

@@ -60,7 +60,7 @@ namespace FenvaBex.Forms
             AddNumberColumn("JaduRepeatAfterSeconds", "Jadu Sec");
             AddCheckColumn("OverwriteJaduSchedule", "Overwrite Jadu");
             AddNumberColumn("Priority", "Priority");
-            AddTextColumn("Notes", "Notes", true);
+            AddTextColumn("Notes", "Notes", false);
 
             foreach (ScheduleRule rule in this.rules)
             {

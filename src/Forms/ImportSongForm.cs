@@ -71,8 +71,12 @@ namespace FenvaBex.Forms
 
                 bool selected = (args.State & DrawItemState.Selected) != 0;
                 Graphics g = args.Graphics;
-                g.FillRectangle(selected ? new SolidBrush(Color.FromArgb(32, 32, 32)) : new SolidBrush(Color.Black), args.Bounds);
-                g.DrawLine(new Pen(Color.FromArgb(22, 22, 22)), args.Bounds.Left, args.Bounds.Bottom - 1, args.Bounds.Right, args.Bounds.Bottom - 1);
+                using (Brush back = new SolidBrush(selected ? Color.FromArgb(32, 32, 32) : Color.Black))
+                using (Pen line = new Pen(Color.FromArgb(22, 22, 22)))
+                {
+                    g.FillRectangle(back, args.Bounds);
+                    g.DrawLine(line, args.Bounds.Left, args.Bounds.Bottom - 1, args.Bounds.Right, args.Bounds.Bottom - 1);
+                }
 
                 Song song = results.Items[args.Index] as Song;
                 string title = song == null ? String.Empty : song.FileName;

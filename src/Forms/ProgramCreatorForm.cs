@@ -48,9 +48,9 @@ namespace FenvaBex.Forms
 
             BuildLayout();
             RefreshListChooser();
-            // Leaves a current list in every case. With no lists passed in, an empty new one is
-            // added to lists.
-            if (lists.Count > 0) LoadList(lists[0]); else NewList(null, EventArgs.Empty);
+            // Leaves a current list in every case, chosen in the list chooser, whose selection
+            // loads it. With no lists passed in, an empty new one is added to lists.
+            if (lists.Count > 0) listBox.SelectedItem = lists[0]; else NewList(null, EventArgs.Empty);
             RefreshLibrary();
         }
 
@@ -270,8 +270,9 @@ namespace FenvaBex.Forms
             currentList.Tracks = ordered;
             RenumberTracks(currentList);
             RefreshMyList();
-            // The grid rows follow the new positions, so row target is the moved track.
-            if (target >= 0 && target < myListGrid.Rows.Count) myListGrid.Rows[target].Selected = true;
+            // The grid rows follow the new positions, so row target is the moved track. It becomes
+            // the current row, which the next UP, DOWN or REMOVE TRACK acts on.
+            if (target >= 0 && target < myListGrid.Rows.Count) myListGrid.CurrentCell = myListGrid.Rows[target].Cells[0];
         }
 
         private void NewList(object sender, EventArgs e)
@@ -359,9 +360,9 @@ namespace FenvaBex.Forms
             schedules.RemoveAll(schedule => schedule.ProgramListId == selected.Id);
             currentList = null;
             RefreshListChooser();
-            // There is always a current list afterwards. If none remain, a new empty one is
-            // created.
-            if (lists.Count > 0) LoadList(lists[0]); else NewList(null, EventArgs.Empty);
+            // There is always a current list afterwards, chosen in the list chooser. If none
+            // remain, a new empty one is created.
+            if (lists.Count > 0) listBox.SelectedItem = lists[0]; else NewList(null, EventArgs.Empty);
         }
 
         private void SaveAndClose(object sender, EventArgs e)

@@ -267,7 +267,7 @@ namespace FenvaBex.Forms
                 }
 
                 DayOfWeek parsed;
-                if (Enum.TryParse(part.Trim(), true, out parsed))
+                if (Enum.TryParse(part.Trim(), true, out parsed) && Enum.IsDefined(typeof(DayOfWeek), parsed))
                 {
                     days.Add(parsed);
                 }

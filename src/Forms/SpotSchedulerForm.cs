@@ -220,7 +220,7 @@ namespace FenvaBex.Forms
             nowLabel.Width = 85;
             nowLabel.ForeColor = Color.FromArgb(170, 170, 170);
 
-            defaultMinuteBox.Left = 920;
+            defaultMinuteBox.Left = 700;
             defaultMinuteBox.Top = 7;
             defaultMinuteBox.Width = 100;
             // A new default minute overwrites Minute on every row. The loading flag keeps LoadRows
@@ -243,12 +243,30 @@ namespace FenvaBex.Forms
             nowPlayingWaitModeBox.Left = 410;
             nowPlayingWaitModeBox.Top = 7;
             nowPlayingWaitModeBox.Width = 120;
+            // A new deck wait, like a new cancel choice below, overwrites it on every row.
+            nowPlayingWaitModeBox.SelectedIndexChanged += delegate
+            {
+                if (loading)
+                {
+                    return;
+                }
+
+                foreach (SpotScheduleItem row in scheduleRows)
+                {
+                    row.NowPlaying = AsZeroOne(nowPlayingWaitModeBox.Text);
+                }
+            };
 
             cancelIfNextTrackWouldStartBox.CheckedChanged += delegate
             {
                 if (loading)
                 {
                     return;
+                }
+
+                foreach (SpotScheduleItem row in scheduleRows)
+                {
+                    row.UseCount = cancelIfNextTrackWouldStartBox.Checked ? "1" : "0";
                 }
             };
 

@@ -95,7 +95,7 @@ namespace FenvaBex.Services
                 }
                 if (song == null)
                 {
-                    song = PickFallbackSong(songs, queuedFiles, queuedTitles);
+                    song = PickFallbackSong(songs, queuedFiles, queuedTitles, now);
                 }
                 if (song == null)
                 {
@@ -198,14 +198,14 @@ namespace FenvaBex.Services
             return PickByPriority(matches, now);
         }
 
-        private Song PickFallbackSong(IList<Song> songs, ISet<string> queuedFiles, ISet<string> queuedTitles)
+        private Song PickFallbackSong(IList<Song> songs, ISet<string> queuedFiles, ISet<string> queuedTitles, DateTime now)
         {
             List<Song> matches = songs
                 .Where(s => !RadioCategories.IsSpots(s.Category))
                 .Where(s => !queuedFiles.Contains(NormalizeFile(s.FileName)))
                 .Where(s => !queuedTitles.Contains(TrackTitleKey(s.Artist, s.Title)))
                 .ToList();
-            return matches.Count == 0 ? null : PickByPriority(matches, DateTime.Now);
+            return matches.Count == 0 ? null : PickByPriority(matches, now);
         }
 
         /// <summary>

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using FenvaBex.Audio;
@@ -16,6 +18,9 @@ namespace FenvaBex.Tests
     /// </summary>
     public class AudioTests
     {
+        [DllImport("winmm.dll", CharSet = CharSet.Unicode)]
+        private static extern int mciSendString(string command, StringBuilder returnValue, int returnLength, IntPtr winHandle);
+
         private static Song ToneSong(string folder, string name, double seconds)
         {
             return new Song { Artist = "Artist " + name, Title = "Title " + name, Category = "Pop", FileName = Wav.Write(Path.Combine(folder, name + ".wav"), 0, seconds, 0) };
@@ -128,6 +133,35 @@ namespace FenvaBex.Tests
         }
 
         [Fact]
+        public void CloseAllEndsTheBroadcastHelperWithTheDecks()
+        {
+            // The helper program is not part of this build: a script in its place records what it
+            // is sent.
+            string runtime = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VelveRio", "Runtime", Process.GetCurrentProcess().Id.ToString());
+            string helper = Path.Combine(Directory.CreateDirectory(runtime).FullName, "BroadcastHotStandbyHelper.exe");
+            string log = Path.Combine(App.NewFolder(), "helper.log");
+            File.WriteAllText(helper, "#!/bin/sh\nwhile read line; do echo \"$line\" >> '" + log + "'; [ \"$line\" = EXIT ] && exit; done\n");
+            Process.Start("chmod", "+x " + helper).WaitForExit();
+            AudioEngine audio = new AudioEngine();
+            try
+            {
+                audio.LoadStream("BROADCAST", "http://localhost/live", "Live");
+                Assert.Equal("Loaded broadcast hot standby stream: Live", audio.Status);
+                audio.Load("A", ToneSong(App.NewFolder(), "deck", 1));
+
+                audio.CloseAll();
+                Assert.Equal("empty", audio.GetMode("BROADCAST"));
+                Assert.Equal("empty", audio.GetMode("A"));
+                Assert.Equal("EXIT", File.ReadAllLines(log)[2]);
+            }
+            finally
+            {
+                audio.ClosePlayer("BROADCAST");
+                Directory.Delete(runtime, true);
+            }
+        }
+
+        [Fact]
         public void AutoDjCrossfadesFromDeckAToTheNextTrackOnDeckB()
         {
             string folder = App.NewFolder();
@@ -149,6 +183,10 @@ namespace FenvaBex.Tests
                     PlaylistTrack first = Priv.Get<PlaylistTrack>(form, "currentTrack");
                     Assert.Equal("A", Priv.Get<string>(form, "activeDeck"));
                     Assert.True(audio.IsPlaying("A"));
+                    // The default safety limiter holds the deck on air at 950 of 1000.
+                    StringBuilder volume = new StringBuilder(16);
+                    mciSendString("status nortarex_A volume", volume, volume.Capacity, IntPtr.Zero);
+                    Assert.Equal("950", volume.ToString());
                     Assert.Equal("ON AIR: " + first.Artist + " - " + first.Title, status.Text);
 
                     bool bothPlayedInTheFade = false;

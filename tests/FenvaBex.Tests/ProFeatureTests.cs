@@ -110,16 +110,41 @@ namespace FenvaBex.Tests
         }
 
         [Fact]
-        public void CategoryScheduleStartsFromTheDefaultRulesWhenThereAreNone()
+        public void CategoryScheduleStartsFromTheDefaultRulesWhenThereAreNoneAndSavesTypedNotes()
         {
             using (CategoryScheduleForm form = new CategoryScheduleForm(new List<ScheduleRule>()))
             {
+                form.Show();
+                DataGridView grid = Priv.Get<DataGridView>(form, "grid");
+                grid.CurrentCell = grid.Rows[0].Cells["Notes"];
+                grid.BeginEdit(true);
+                grid.EditingControl.Text = "Morning show";
                 Ui.Click(form, "SAVE");
+
+                Assert.Equal("Morning show", form.Rules[0].Notes);
 
                 Assert.Equal(RadioCategories.All.Select(category => category.ToUpperInvariant()), form.Rules.Select(rule => rule.Category));
                 Assert.All(form.Rules, rule => Assert.Equal(
                     new[] { 1, 1, 120, 60, 1, 0, 0, 50 },
                     new[] { rule.PlayNumber, rule.RepeatAfterPlayCount, rule.RepeatAfterSeconds, rule.MinutesBeforeRepeat, rule.JaduPlayNumber, rule.JaduRepeatAfterPlayCount, rule.JaduRepeatAfterSeconds, rule.Priority }));
+            }
+        }
+
+        [Fact]
+        public void CreateProgramChoosesTheLoadedListAndMovesTheMovedTrackAgain()
+        {
+            ProgramListItem list = new ProgramListItem { Id = 4, Name = "MORNING", Tracks = new[] { "One", "Two", "Three" }.Select((title, i) => new ProgramTrackItem { Position = i + 1, Title = title }).ToList() };
+            using (ProgramCreatorForm form = new ProgramCreatorForm(null, null, new[] { list }, null))
+            {
+                form.Show();
+                Assert.Same(form.ProgramLists[0], Priv.Get<ComboBox>(form, "listBox").SelectedItem);
+                DataGridView grid = Priv.Get<DataGridView>(form, "myListGrid");
+                grid.CurrentCell = grid.Rows[0].Cells[0];
+                Ui.Click(form, "DOWN");
+                Ui.Click(form, "DOWN");
+
+                Assert.Equal(new[] { "Two", "Three", "One" }, form.ProgramLists[0].Tracks.OrderBy(track => track.Position).Select(track => track.Title));
+                Assert.Equal(2, grid.CurrentRow.Index);
             }
         }
 

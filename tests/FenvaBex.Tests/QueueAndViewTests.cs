@@ -65,6 +65,14 @@ namespace FenvaBex.Tests
                 Priv.Call(form, "QueueDragDrop", grid, new DragEventArgs(new DataObject(0), 0, drop.X, drop.Y, DragDropEffects.Move, DragDropEffects.Move));
                 Assert.Equal(new[] { q[0], q[2], q[1], q[3] }, queue.Take(4));
                 AssertNumbered(queue, grid);
+                // A selected block at the top or the bottom stays whole and selected.
+                List<PlaylistTrack> before = queue.ToList();
+                Select(grid, 0, 1);
+                Ui.Click(form, "MOVE UP");
+                Select(grid, 28, 29);
+                Ui.Click(form, "MOVE DOWN");
+                Assert.Equal(before, queue);
+                Assert.Equal(new[] { 28, 29 }, grid.SelectedRows.Cast<DataGridViewRow>().Select(row => row.Index).OrderBy(index => index));
 
                 // Five of thirty go and the refill brings the queue back to 28.
                 List<PlaylistTrack> removed = new[] { 0, 1, 2, 3, 4 }.Select(i => queue[i]).ToList();

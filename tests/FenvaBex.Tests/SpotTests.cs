@@ -164,6 +164,9 @@ namespace FenvaBex.Tests
             {
                 form.Show();
                 Ui.Click(form, "ADD 1");
+                // The deck wait and cancel choices go into every row.
+                Priv.Get<ComboBox>(form, "nowPlayingWaitModeBox").SelectedItem = "1";
+                Priv.Get<CheckBox>(form, "cancelIfNextTrackWouldStartBox").Checked = true;
                 Ui.Click(form, "SAVE");
 
                 Assert.Equal(DialogResult.OK, form.DialogResult);
@@ -175,6 +178,7 @@ namespace FenvaBex.Tests
                 Assert.Equal(new object[] { 5, 12, "Bakery", "LAST", schedule.StartDate, schedule.EndDate, "20240101", true, "1,2", "10:05", "/spots/bakery.wav" },
                     new object[] { saved.Id, saved.SpotId, saved.SpotTitle, saved.PlayOrder, saved.StartDate, saved.EndDate, saved.LastQueuedDate, saved.Active, saved.DaysOfWeek, saved.Time, saved.FileName });
                 Assert.Equal(6, form.Schedules[2].Id);
+                Assert.All(form.Schedules, row => Assert.Equal(new[] { "1", "1" }, new[] { row.NowPlaying, row.UseCount }));
             }
         }
 
