@@ -18,16 +18,16 @@ namespace FenvaBex
             broadcastSettings = NormalizeBroadcastSettings(broadcastSettings);
             if (broadcastSettings == null || string.IsNullOrWhiteSpace(broadcastSettings.StreamUrl)) return;
 
-            audio.SetVolume(StartupModeBroadcast, 0);
-            string broadcastMode = audio.GetMode(StartupModeBroadcast);
+            audio.SetVolume(BroadcastPlayer, 0);
+            string broadcastMode = audio.GetMode(BroadcastPlayer);
             if (IsBroadcastPlayerLoadedMode(broadcastMode))
             {
                 if (!IsBroadcastStandbyReadyMode(broadcastMode))
                 {
                     // The volume is set to 0 again after Play so the standby stays silent once it
                     // starts.
-                    audio.Play(StartupModeBroadcast);
-                    audio.SetVolume(StartupModeBroadcast, 0);
+                    audio.Play(BroadcastPlayer);
+                    audio.SetVolume(BroadcastPlayer, 0);
                 }
                 if (broadcastStandby == false)
                 {
@@ -37,7 +37,7 @@ namespace FenvaBex
                 {
                     // Backdating the start by 700 ms makes IsBroadcastStandbyReady report ready at
                     // once, because the stream is already "playing" and needs no warmup wait.
-                    broadcastStandbyStartedAt = now.AddMilliseconds(-700);
+                    broadcastStandbyStartedAt = now.AddMilliseconds(-BroadcastStandbyWarmupMilliseconds);
                 }
                 else if (broadcastStandbyStartedAt == DateTime.MinValue)
                 {
@@ -70,8 +70,8 @@ namespace FenvaBex
                 return;
             }
 
-            audio.SetVolume(StartupModeBroadcast, 0);
-            if (audio.IsPlaying(StartupModeBroadcast))
+            audio.SetVolume(BroadcastPlayer, 0);
+            if (audio.IsPlaying(BroadcastPlayer))
             {
                 // A playing stream cancels any pending rebuild.
                 broadcastStandbyRetryAt = DateTime.MinValue;
@@ -110,14 +110,14 @@ namespace FenvaBex
             int spotAge = currentTrackStartedAt == DateTime.MinValue ? 0 : (int)now.Subtract(currentTrackStartedAt).TotalMilliseconds;
             if (spotAge < BroadcastReturnStandbyMinimumSpotAgeMilliseconds) return false;
 
-            int totalMs = audio.GetPlaybackEndMilliseconds(activeDeck);
+            int endMs = audio.GetPlaybackEndMilliseconds(activeDeck);
             int positionMs = audio.GetPositionMilliseconds(activeDeck);
-            // A zero or negative length or position means the deck timing is unknown, so the
+            // A zero or negative end or position means the deck timing is unknown, so the
             // standby is not prepared.
-            if (totalMs <= 0 || positionMs <= 0) return false;
-            // Example: total 30000 and position 25000 leave 5000 ms. The standby is prepared only
-            // when the lead is at least 5000.
-            if ((totalMs - positionMs) > BroadcastReturnStandbyLeadMilliseconds) return false;
+            if (endMs <= 0 || positionMs <= 0) return false;
+            // Example: end 30000 and position 25000 leave 5000 ms. The standby is prepared only
+            // when at most BroadcastReturnStandbyLeadMilliseconds (5000) remain.
+            if ((endMs - positionMs) > BroadcastReturnStandbyLeadMilliseconds) return false;
 
             // The standby is prepared only for the last spot, when the queue is empty or its head
             // is not a spot.
@@ -193,7 +193,7 @@ namespace FenvaBex
             string mode = NormalizeAutoLevelMode(monitorSettings.AutoLevelMode);
             // Spots, mode OFF, unscanned songs and a non-positive RMS all get unity gain. The RMS
             // check also keeps the division below from using zero.
-            if (isSpot || mode == "OFF" || song == null || song.AudioLevelScanned == false || song.AudioLevelRms <= 0)
+            if (isSpot || mode == AutoLevelOff || song == null || song.AudioLevelScanned == false || song.AudioLevelRms <= 0)
             {
                 return 1D;
             }
@@ -268,8 +268,8 @@ namespace FenvaBex
             broadcastStandbyRetryAt = DateTime.MinValue;
             broadcastWaitingForAudio = false;
             broadcastFadeIn = false;
-            audio.Stop(StartupModeBroadcast);
-            audio.ClosePlayer(StartupModeBroadcast);
+            audio.Stop(BroadcastPlayer);
+            audio.ClosePlayer(BroadcastPlayer);
         }
 
         private bool IsBroadcastStandbyReady(DateTime now)
@@ -278,10 +278,9 @@ namespace FenvaBex
             if (broadcastStandbyStartedAt == DateTime.MinValue) return false;
             // The standby counts as ready only after 700 ms of warmup and only while the player
             // reports "playing".
-            if (now.Subtract(broadcastStandbyStartedAt).TotalMilliseconds < 700) return false;
+            if (now.Subtract(broadcastStandbyStartedAt).TotalMilliseconds < BroadcastStandbyWarmupMilliseconds) return false;
 
-            string mode = audio.GetMode(StartupModeBroadcast);
-            return IsBroadcastStandbyReadyMode(mode);
+            return IsBroadcastStandbyReadyMode(audio.GetMode(BroadcastPlayer));
         }
 
         private static bool IsBroadcastStandbyReadyMode(string mode)
@@ -407,16 +406,16 @@ namespace FenvaBex
 
             if (broadcasting)
             {
-                audio.SetVolume(StartupModeBroadcast, 0);
+                audio.SetVolume(BroadcastPlayer, 0);
                 broadcastStandby = true;
                 // A live stream is kept as a muted standby and backdated 700 ms so it counts as
                 // ready at once, letting the return after the spots skip the warmup.
-                broadcastStandbyStartedAt = now.AddMilliseconds(-700);
+                broadcastStandbyStartedAt = now.AddMilliseconds(-BroadcastStandbyWarmupMilliseconds);
                 broadcastStandbyRetryAt = DateTime.MinValue;
             }
             else if (broadcastStandby)
             {
-                audio.SetVolume(StartupModeBroadcast, 0);
+                audio.SetVolume(BroadcastPlayer, 0);
                 if (broadcastStandbyStartedAt == DateTime.MinValue) broadcastStandbyStartedAt = now;
                 broadcastStandbyRetryAt = DateTime.MinValue;
             }
@@ -493,7 +492,7 @@ namespace FenvaBex
 
             if (broadcastRequested && broadcasting)
             {
-                bool liveAudio = audio.IsPlaying(StartupModeBroadcast);
+                bool liveAudio = audio.IsPlaying(BroadcastPlayer);
                 broadcastStartButton.Text = liveAudio ? (broadcastBlinkOn ? "BROADCAST ON AIR" : "AUDIO LIVE") : "BROADCAST BUFFER";
                 broadcastStartButton.BackColor = liveAudio ? (broadcastBlinkOn ? Color.FromArgb(0, 205, 92) : Color.FromArgb(0, 112, 62)) : Color.FromArgb(170, 124, 0);
                 broadcastStartButton.ForeColor = liveAudio && broadcastBlinkOn == false ? Color.Gold : Color.White;

@@ -259,7 +259,7 @@ namespace FenvaBex
                 header.BackColor = Color.FromArgb(10, 29, 49);
                 header.Padding = new Padding(0, 0, 0, 3);
                 libraryDateLabel = CreateLibraryDateLabel();
-                Button logoutButton = Btn("EXIT / LOG OUT", new EventHandler(ConfirmExitLogout), Color.FromArgb(242, 198, 0), 142, 29);
+                Button logoutButton = Btn("EXIT / LOG OUT", ConfirmExitLogout, Color.FromArgb(242, 198, 0), 142, 29);
                 logoutButton.Dock = DockStyle.Right;
                 logoutButton.ForeColor = Color.Black;
                 logoutButton.Font = new Font("Segoe UI Semibold", 8.5F, FontStyle.Bold);
@@ -318,7 +318,7 @@ namespace FenvaBex
                 fading = false;
                 monitorAudio.Stop();
                 audio.Stop("A/B");
-                audio.Stop(StartupModeBroadcast);
+                audio.Stop(BroadcastPlayer);
                 audio.CloseAll();
             }
             catch
@@ -363,7 +363,7 @@ namespace FenvaBex
             grid.BackgroundColor = Color.FromArgb(7, 24, 41);
             grid.BorderStyle = BorderStyle.None;
             grid.EnableHeadersVisualStyles = false;
-            grid.RowTemplate.Height = 24;
+            grid.RowTemplate.Height = FixedGridRowHeight;
             grid.RowTemplate.Resizable = DataGridViewTriState.False;
             grid.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing;
             grid.ColumnHeadersDefaultCellStyle.BackColor = Color.FromArgb(22, 68, 105);
@@ -400,7 +400,7 @@ namespace FenvaBex
         private static void LockGridRowHeight(DataGridViewRow row)
         {
             if (row == null) return;
-            row.Height = 24;
+            row.Height = FixedGridRowHeight;
             row.Resizable = DataGridViewTriState.False;
         }
 
@@ -426,7 +426,7 @@ namespace FenvaBex
 
         private Button AddButtonCell(TableLayoutPanel table, string text, EventHandler click, Color color, int column, int row)
         {
-            Button b = Btn(text, click, color, DemoMaxMusicTracks, QueueTarget);
+            Button b = Btn(text, click, color, 100, 28);
             // Dock = Fill sizes the button from its table cell, which overrides the width and
             // height passed to Btn.
             b.Dock = DockStyle.Fill;
@@ -438,7 +438,7 @@ namespace FenvaBex
 
         private Button AddButtonCellSpan(TableLayoutPanel table, string text, EventHandler click, Color color, int column, int row, int columnSpan)
         {
-            Button b = Btn(text, click, color, DemoMaxMusicTracks, QueueTarget);
+            Button b = Btn(text, click, color, 100, 28);
             b.Dock = DockStyle.Fill;
             b.Margin = new Padding(2);
             b.Font = new Font("Segoe UI Semibold", 8F, FontStyle.Bold);
@@ -449,7 +449,7 @@ namespace FenvaBex
 
         private Button ModeButton(string text, EventHandler click, Color color)
         {
-            Button b = Btn(text, click, color, DemoMaxMusicTracks, 32);
+            Button b = Btn(text, click, color, 100, 32);
             b.Dock = DockStyle.Fill;
             b.Margin = new Padding(2);
             b.Font = new Font("Segoe UI Semibold", 8F, FontStyle.Bold);
@@ -549,7 +549,7 @@ namespace FenvaBex
             // uses.
             mixTimeSeconds = state.MixTimeSeconds < 0 || state.MixTimeSeconds > 3 ? 2 : state.MixTimeSeconds;
             ApplyDemoLibraryRestrictions();
-            while (carts.Count < 12) carts.Add(new CartItem { Number = carts.Count + 1, Name = "JINGLE " + (carts.Count + 1), Category = "JINGLES" });
+            while (carts.Count < 12) carts.Add(new CartItem { Number = carts.Count + 1, Name = "JINGLE " + (carts.Count + 1), Category = RadioCategories.Jingles });
             // The auto queue takes the normalized settings before being seeded from the loaded
             // history.
             autoQueue.ApplySettings(autoDjSettings);
@@ -581,7 +581,7 @@ namespace FenvaBex
         {
             return new LibraryState
             {
-                Songs = new List<Song>(), Carts = database.GetCartItems().Take(6).ToList(), Playlist = new List<PlaylistTrack>(), History = new List<PlaylistTrack>(), ScheduleRules = new List<ScheduleRule>(), Spots = new List<SpotItem>(), SpotSchedules = new List<SpotScheduleItem>(), ProgramLists = new List<ProgramListItem>(), ProgramSchedules = new List<ProgramScheduleItem>(), Categories = new List<string>(RadioCategories.All), BroadcastSettings = BroadcastSettings.Default(), AutoDjSettings = AutoDjSettings.Default(), MonitorSettings = MonitorSettings.Default(), StartupMode = "AUTO", StationLogoPath = string.Empty, MixTimeSeconds = 2.0
+                Songs = new List<Song>(), Carts = database.GetCartItems().Take(6).ToList(), Playlist = new List<PlaylistTrack>(), History = new List<PlaylistTrack>(), ScheduleRules = new List<ScheduleRule>(), Spots = new List<SpotItem>(), SpotSchedules = new List<SpotScheduleItem>(), ProgramLists = new List<ProgramListItem>(), ProgramSchedules = new List<ProgramScheduleItem>(), Categories = new List<string>(RadioCategories.All), BroadcastSettings = BroadcastSettings.Default(), AutoDjSettings = AutoDjSettings.Default(), MonitorSettings = MonitorSettings.Default(), StartupMode = StartupModeAuto, StationLogoPath = string.Empty, MixTimeSeconds = 2.0
             };
         }
     }

@@ -19,7 +19,7 @@ namespace FenvaBex {
             // returns.
             root.Controls.Add(CreateDeck("PLAYER A", true, out songA, out timeA, out totalTimeA, out remainingTimeA, out onAirA, out posA, out volA, out meterA, PlayA, PauseA, StopA), 0, 0);
             root.Controls.Add(CreateDeck("PLAYER B", false, out songB, out timeB, out totalTimeB, out remainingTimeB, out onAirB, out posB, out volB, out meterB, PlayB, PauseB, StopB), 1, 0);
-            Panel queueContent; Panel queue = Section("AIR PLAY - PLAYLIST ON AIR", out queueContent); queue.BackColor = QueueDarkBlue; queueContent.BackColor = QueueDarkBlue; queueGrid = CreateGrid();
+            Panel queueContent; Panel queueSection = Section("AIR PLAY - PLAYLIST ON AIR", out queueContent); queueSection.BackColor = QueueDarkBlue; queueContent.BackColor = QueueDarkBlue; queueGrid = CreateGrid();
             ApplyQueueGridTheme(queueGrid);
             queueGrid.Columns.Add("No", "#"); queueGrid.Columns.Add("Artist", "ARTIST"); queueGrid.Columns.Add("Title", "TITLE");
             queueGrid.Columns.Add("Category", "CATEGORY"); queueGrid.Columns.Add("State", "STATUS"); queueGrid.Columns.Add("History", "HISTORY");
@@ -27,13 +27,13 @@ namespace FenvaBex {
             queueGrid.ColumnHeadersDefaultCellStyle.SelectionBackColor = QueueDarkBlueHeader;
             // The fill weights are relative shares and sum to 100 (6+18+28+14+13+21), so each
             // weight reads as a percentage of the width.
-            queueGrid.Columns[0].Width = QueueTarget; queueGrid.Columns[0].FillWeight = 6; queueGrid.Columns[1].FillWeight = 18; queueGrid.Columns[2].FillWeight = 28;
+            queueGrid.Columns[0].Width = 28; queueGrid.Columns[0].FillWeight = 6; queueGrid.Columns[1].FillWeight = 18; queueGrid.Columns[2].FillWeight = 28;
             queueGrid.Columns[3].FillWeight = 14; queueGrid.Columns[4].FillWeight = 13; queueGrid.Columns[5].FillWeight = 21;
             queueGrid.CellDoubleClick += delegate { PlaySelectedQueueTrack(); }; queueGrid.MouseDown += QueueMouseDown; queueGrid.MouseMove += QueueMouseMove;
             // DragOver and DragDrop are raised only when AllowDrop is true.
             queueGrid.DragOver += QueueDragOver; queueGrid.DragDrop += QueueDragDrop; queueGrid.AllowDrop = true;
             // The banner starts hidden and only takes space in the queue when made visible.
-            spotOnAirBanner = new Label() { Dock = DockStyle.Top, Height = QueueTarget, Visible = false, TextAlign = ContentAlignment.MiddleCenter,
+            spotOnAirBanner = new Label() { Dock = DockStyle.Top, Height = 28, Visible = false, TextAlign = ContentAlignment.MiddleCenter,
                 Font = new Font("Segoe UI Semibold", 10, FontStyle.Bold), ForeColor = Color.White, BackColor = Green };
             FlowLayoutPanel queueActions = new FlowLayoutPanel() { Dock = DockStyle.Bottom, Height = 42, AutoScroll = true, BackColor = QueueDarkBlue };
             queueActions.Controls.Add(Btn("PLAY", delegate { PlaySelectedQueueTrack(); }, Green));
@@ -43,8 +43,8 @@ namespace FenvaBex {
             // first to take only the space left over by the banner on top and the action row at
             // the bottom.
             queueContent.Controls.Add(queueGrid); queueContent.Controls.Add(spotOnAirBanner); queueContent.Controls.Add(queueActions);
-            root.Controls.Add(queue, 0, 1);
-            Panel libraryContent; Panel lib = Section("MUSIC DATABASE", out libraryContent, out libraryTitle); Panel searchPanel = new Panel() { Dock = DockStyle.Top, Height = 56, BackColor = Color.FromArgb(10, 29, 49) }; search = new TextBox() { Dock = DockStyle.Top, Height = QueueTarget }; search.TextChanged += delegate { RefreshLibrary(); };
+            root.Controls.Add(queueSection, 0, 1);
+            Panel libraryContent; Panel lib = Section("MUSIC DATABASE", out libraryContent, out libraryTitle); Panel searchPanel = new Panel() { Dock = DockStyle.Top, Height = 56, BackColor = Color.FromArgb(10, 29, 49) }; search = new TextBox() { Dock = DockStyle.Top, Height = 28 }; search.TextChanged += delegate { RefreshLibrary(); };
             Panel filterPanel = new Panel() { Dock = DockStyle.Bottom, Height = 26, BackColor = Color.FromArgb(10, 29, 49) };
             Button reload = Btn("RELOAD ALL", ReloadAllLibrary, Color.FromArgb(0, 132, 120), 105, 26);
             reload.Dock = DockStyle.Right;
@@ -149,7 +149,7 @@ namespace FenvaBex {
             modeGrid.RowStyles.Add(new RowStyle(SizeType.Percent, 33));
             modeGrid.RowStyles.Add(new RowStyle(SizeType.Percent, 33));
             autoButton = ModeButton("AUTO RELIEF 28 + PLAY", AutoMode, Color.FromArgb(148, 76, 12));
-            manualButton = ModeButton(StartupModeManual, ManualMode, Green);
+            manualButton = ModeButton("MANUAL", ManualMode, Green);
             modeGrid.Controls.Add(autoButton, 0, 0);
             modeGrid.Controls.Add(manualButton, 1, 0);
             modeGrid.Controls.Add(ModeButton("REMOVE QUEUE", RemoveQueueRows, Red), 0, 1);

@@ -179,7 +179,7 @@ namespace FenvaBex
             if (song == null || song.DateAdded == DateTime.MinValue) return false;
             double days = now.Subtract(song.DateAdded).TotalDays;
             // The window is 0 to 15 days inclusive, measured against the time passed in.
-            return days >= 0d && days <= 15d;
+            return days >= 0d && days <= NewEntryDays;
         }
 
         private IEnumerable<Song> SortLibrary(IEnumerable<Song> view)
@@ -207,7 +207,7 @@ namespace FenvaBex
         private void AddSelectedToQueue()
         {
             List<Song> selected = SelectedSongs().ToList();
-            AddSongsFirst(selected, StartupModeManual);
+            AddSongsFirst(selected, "MANUAL");
             // The message reports the count even when nothing was selected and nothing was added.
             Say("Added " + selected.Count + " tracks first in queue");
         }
@@ -269,12 +269,12 @@ namespace FenvaBex
 
         private PlaylistTrack ToSpotTrack(SpotScheduleItem schedule)
         {
-            return new PlaylistTrack { Position = 1, StartTime = DateTime.Now.ToString("HH:mm:ss"), Artist = "SPOT", Title = schedule.SpotTitle, Category = "SPOTS", Duration = "00:00", Player = "AUTO", Status = "SPOT " + schedule.Time, FileName = schedule.FileName };
+            return new PlaylistTrack { Position = 1, StartTime = DateTime.Now.ToString("HH:mm:ss"), Artist = "SPOT", Title = schedule.SpotTitle, Category = RadioCategories.Spots, Duration = "00:00", Player = "AUTO", Status = "SPOT " + schedule.Time, FileName = schedule.FileName };
         }
 
         private PlaylistTrack ToPlayNowSpotTrack(SpotScheduleItem schedule)
         {
-            return new PlaylistTrack { Position = 1, StartTime = DateTime.Now.ToString("HH:mm:ss"), Artist = "SPOT", Title = schedule.SpotTitle, Category = "SPOTS", Duration = "00:00", Player = "AUTO", Status = "PLAY NOW", FileName = schedule.FileName };
+            return new PlaylistTrack { Position = 1, StartTime = DateTime.Now.ToString("HH:mm:ss"), Artist = "SPOT", Title = schedule.SpotTitle, Category = RadioCategories.Spots, Duration = "00:00", Player = "AUTO", Status = "PLAY NOW", FileName = schedule.FileName };
         }
 
         private void QueueSpotSchedulesFirst(IList<SpotScheduleItem> schedulesToQueue, string reason)

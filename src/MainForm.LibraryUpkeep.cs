@@ -116,7 +116,7 @@ namespace FenvaBex
             for (int i = queue.Count - 1; i >= 0; i--)
             {
                 PlaylistTrack track = queue[i];
-                bool spotSchedule = IsSpotTrack(track);
+                bool isSpot = IsSpotTrack(track);
                 string normalizedPath = MusicImportService.NormalizePath(track == null ? null : track.FileName);
                 // && binds tighter than ||, so missingSpot is true when the path is in
                 // missingSpotFiles, or when the file cannot be found on disk at all, whether or
@@ -128,7 +128,7 @@ namespace FenvaBex
 
                 // Spot tracks go when listed as missing or absent from disk; every other track
                 // goes only when its file is absent from disk.
-                if ((spotSchedule && missingSpot) || (!spotSchedule && !SafeFileExists(track == null ? null : track.FileName)))
+                if ((isSpot && missingSpot) || (!isSpot && !SafeFileExists(track == null ? null : track.FileName)))
                 {
                     queue.RemoveAt(i);
                     removed++;
@@ -648,22 +648,22 @@ namespace FenvaBex
             }
 
             List<Song> targets = SelectedSongs().Where(song => !RadioCategories.IsSpots(song.Category)).ToList();
-            List<Song> pendingScope = GetManualAutoCueScope().ToList();
-            List<Song> selectedPending = pendingScope.Where(NeedsAutoCueOrLevel).ToList();
+            List<Song> scope = GetManualAutoCueScope().ToList();
+            List<Song> scopePending = scope.Where(NeedsAutoCueOrLevel).ToList();
             // With no selection, or a single selected song while the filtered scope has pending
             // songs, the pending songs in the scope are scanned, or the whole scope if none pend.
             // With several selected, only those still pending are scanned, or all of them when
             // none pend.
-            if (targets.Count == 0 || (targets.Count == 1 && selectedPending.Count > 0))
+            if (targets.Count == 0 || (targets.Count == 1 && scopePending.Count > 0))
             {
-                targets = selectedPending.Count > 0 ? selectedPending : pendingScope;
+                targets = scopePending.Count > 0 ? scopePending : scope;
             }
             else
             {
-                List<Song> selectedPendingOnly = targets.Where(NeedsAutoCueOrLevel).ToList();
-                if (selectedPendingOnly.Count > 0)
+                List<Song> selectedPending = targets.Where(NeedsAutoCueOrLevel).ToList();
+                if (selectedPending.Count > 0)
                 {
-                    targets = selectedPendingOnly;
+                    targets = selectedPending;
                 }
             }
             if (targets.Count == 0)
@@ -678,7 +678,7 @@ namespace FenvaBex
 
             string manualMode = NormalizeAutoCueMode(autoDjSettings == null ? null : autoDjSettings.AutoCueMode);
             // OFF would only mark songs full length, so a manual scan is forced to SAFE_AUTO.
-            if (manualMode == "OFF")
+            if (manualMode == AutoCueModeOff)
             {
                 manualMode = AutoCueModeSafeAuto;
             }
@@ -792,7 +792,7 @@ namespace FenvaBex
 
             // OFF is handled before the running check. It marks songs full length without starting
             // a worker, even while a scan runs.
-            if (mode == "OFF")
+            if (mode == AutoCueModeOff)
             {
                 MarkSongsImportedAsFullLength(targets);
                 SaveLibrary();

@@ -67,7 +67,7 @@ namespace FenvaBex
                 // A track counts as overrun only once the position is at least 650 ms past the
                 // reported end, e.g. length 180000 and position 180700 give remaining -700. This
                 // margin keeps a small end-of-file jitter from being treated as a stall.
-                if (remaining <= -650)
+                if (remaining <= -WatchdogEndGraceMilliseconds)
                 {
                     if (queue.Count > 0 || waitForPendingSpot)
                     {
@@ -99,7 +99,7 @@ namespace FenvaBex
 
                 if (waitForPendingSpot)
                 {
-                    if (remaining <= -650)
+                    if (remaining <= -WatchdogEndGraceMilliseconds)
                         StartPendingScheduledSpotBreakAfterTrackEnd(now);
 
                     return;
@@ -111,12 +111,12 @@ namespace FenvaBex
                 {
                     if (waitForCurrentSong)
                     {
-                        if (remaining <= -650)
+                        if (remaining <= -WatchdogEndGraceMilliseconds)
                             PlayNext(false);
                     }
                     else if (advanceWithoutMix)
                     {
-                        if (remaining <= -650)
+                        if (remaining <= -WatchdogEndGraceMilliseconds)
                             PlayNext(false);
                     }
                     else if (remaining <= fadeStart)
@@ -339,9 +339,9 @@ namespace FenvaBex
                 // pending broadcast keeps its player.
                 if (!broadcastRequested)
                 {
-                    audio.SetVolume(StartupModeBroadcast, 0);
-                    audio.Stop(StartupModeBroadcast);
-                    audio.ClosePlayer(StartupModeBroadcast);
+                    audio.SetVolume(BroadcastPlayer, 0);
+                    audio.Stop(BroadcastPlayer);
+                    audio.ClosePlayer(BroadcastPlayer);
                 }
 
                 audio.ClosePlayer("A");
@@ -974,7 +974,7 @@ namespace FenvaBex
             if (broadcastMeter == null)
                 return;
 
-            bool broadcastPlaying = broadcasting && audio.IsPlaying(StartupModeBroadcast);
+            bool broadcastPlaying = broadcasting && audio.IsPlaying(BroadcastPlayer);
             broadcastMeter.BlinkOn = broadcastPlaying && now.Millisecond < 500;
 
             if (broadcastPlaying)

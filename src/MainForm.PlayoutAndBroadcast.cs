@@ -643,16 +643,16 @@ namespace FenvaBex
                 // player is closed and the stream reloaded.
                 if (hadStandby)
                 {
-                    audio.SetVolume(StartupModeBroadcast, 0);
-                    audio.Play(StartupModeBroadcast);
+                    audio.SetVolume(BroadcastPlayer, 0);
+                    audio.Play(BroadcastPlayer);
                 }
                 else
                 {
-                    audio.ClosePlayer(StartupModeBroadcast);
-                    audio.LoadStream(StartupModeBroadcast, broadcastSettings.StreamUrl, broadcastSettings.StreamName);
-                    audio.SetVolume(StartupModeBroadcast, 0);
-                    audio.Play(StartupModeBroadcast);
-                    audio.SetVolume(StartupModeBroadcast, 0);
+                    audio.ClosePlayer(BroadcastPlayer);
+                    audio.LoadStream(BroadcastPlayer, broadcastSettings.StreamUrl, broadcastSettings.StreamName);
+                    audio.SetVolume(BroadcastPlayer, 0);
+                    audio.Play(BroadcastPlayer);
+                    audio.SetVolume(BroadcastPlayer, 0);
                 }
                 if (!broadcastBufferAfterSpots)
                 {
@@ -661,8 +661,8 @@ namespace FenvaBex
             }
             else
             {
-                audio.Play(StartupModeBroadcast);
-                audio.SetVolume(StartupModeBroadcast, 1000);
+                audio.Play(BroadcastPlayer);
+                audio.SetVolume(BroadcastPlayer, 1000);
             }
 
             UpdateMode();
@@ -704,8 +704,8 @@ namespace FenvaBex
             monitorAudio.Stop();
             if (keepBroadcastRequest)
             {
-                audio.Stop(StartupModeBroadcast);
-                audio.ClosePlayer(StartupModeBroadcast);
+                audio.Stop(BroadcastPlayer);
+                audio.ClosePlayer(BroadcastPlayer);
                 broadcastStandby = false;
                 broadcastStandbyStartedAt = DateTime.MinValue;
                 broadcastStandbyRetryAt = DateTime.MinValue;
@@ -851,7 +851,7 @@ namespace FenvaBex
             }
             if (broadcasting)
             {
-                if (audio.IsPlaying(StartupModeBroadcast))
+                if (audio.IsPlaying(BroadcastPlayer))
                 {
                     broadcastNotPlayingSince = DateTime.MinValue;
                     return;
@@ -894,7 +894,7 @@ namespace FenvaBex
             }
             if (broadcastWaitingForAudio)
             {
-                if (!audio.IsPlaying(StartupModeBroadcast))
+                if (!audio.IsPlaying(BroadcastPlayer))
                 {
                     KeepProgramAliveDuringBroadcastBuffer();
                     return;
@@ -910,20 +910,20 @@ namespace FenvaBex
             {
                 return;
             }
-            StartBroadcastFade(now);
+            FinishBroadcastFadeIn(now);
         }
 
         /// <summary>
         /// Puts the stream at full level in one step and stops only the deck named in
         /// broadcastFadeOutDeck.
         /// </summary>
-        private void StartBroadcastFade(DateTime now)
+        private void FinishBroadcastFadeIn(DateTime now)
         {
             broadcastWaitingForAudio = false;
             broadcastBufferAfterSpots = false;
             broadcastFadeIn = false;
             nextBroadcastFadeStep = now;
-            audio.SetVolume(StartupModeBroadcast, 1000);
+            audio.SetVolume(BroadcastPlayer, 1000);
             if (!string.IsNullOrEmpty(broadcastFadeOutDeck))
             {
                 audio.Stop(broadcastFadeOutDeck);
@@ -942,7 +942,7 @@ namespace FenvaBex
             broadcastBufferAfterSpots = false;
             broadcastFadeIn = false;
             nextBroadcastFadeStep = now;
-            audio.SetVolume(StartupModeBroadcast, 1000);
+            audio.SetVolume(BroadcastPlayer, 1000);
             audio.Stop("A/B");
             activeDeck = null;
             nextDeck = "A";
@@ -1132,8 +1132,8 @@ namespace FenvaBex
                 return;
             }
 
-            audio.SetVolume(StartupModeBroadcast, 0);
-            string mode = audio.GetMode(StartupModeBroadcast);
+            audio.SetVolume(BroadcastPlayer, 0);
+            string mode = audio.GetMode(BroadcastPlayer);
             if (IsBroadcastStandbyReadyMode(mode))
             {
                 broadcastStandbyRetryAt = DateTime.MinValue;
@@ -1146,14 +1146,14 @@ namespace FenvaBex
             }
             if (string.Equals(mode, "stream", StringComparison.OrdinalIgnoreCase) && broadcastStandbyStartedAt != DateTime.MinValue)
             {
-                if (now.Subtract(broadcastStandbyStartedAt).TotalSeconds < 5d)
+                if (now.Subtract(broadcastStandbyStartedAt).TotalSeconds < BroadcastWarmupGraceSeconds)
                 {
                     return;
                 }
             }
 
-            audio.Play(StartupModeBroadcast);
-            audio.SetVolume(StartupModeBroadcast, 0);
+            audio.Play(BroadcastPlayer);
+            audio.SetVolume(BroadcastPlayer, 0);
             if (broadcastStandbyRetryAt == DateTime.MinValue)
             {
                 // Example: the first failed check at 12:00:00 sets 12:00:02, and the first check
@@ -1184,10 +1184,10 @@ namespace FenvaBex
             {
                 return;
             }
-            audio.ClosePlayer(StartupModeBroadcast);
-            audio.LoadStream(StartupModeBroadcast, broadcastSettings.StreamUrl, broadcastSettings.StreamName);
-            audio.SetVolume(StartupModeBroadcast, 0);
-            audio.Play(StartupModeBroadcast);
+            audio.ClosePlayer(BroadcastPlayer);
+            audio.LoadStream(BroadcastPlayer, broadcastSettings.StreamUrl, broadcastSettings.StreamName);
+            audio.SetVolume(BroadcastPlayer, 0);
+            audio.Play(BroadcastPlayer);
             broadcastStandby = true;
             broadcastStandbyStartedAt = now;
             broadcastStandbyRetryAt = DateTime.MinValue;

@@ -214,7 +214,7 @@ namespace FenvaBex
             {
                 return false;
             }
-            if (RadioCategories.Same(track.Category, "JINGLES"))
+            if (RadioCategories.IsJingles(track.Category))
             {
                 return true;
             }
@@ -603,8 +603,8 @@ namespace FenvaBex
             monitorAudio.Stop();
             // Broadcasting stays set only while a broadcast is still waiting for audio. Any other
             // broadcast state is dropped because the loaded deck takes over.
-            bool keepHotQueue = broadcasting && broadcastWaitingForAudio;
-            if (!keepHotQueue)
+            bool keepBroadcastBuffer = broadcasting && broadcastWaitingForAudio;
+            if (!keepBroadcastBuffer)
             {
                 broadcasting = false;
             }

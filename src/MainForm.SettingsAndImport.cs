@@ -64,8 +64,8 @@ namespace FenvaBex
         }
 
         /// <summary>
-        /// A null input becomes the defaults. Unset (MinValue) dates become today, and the end date
-        /// is raised to the start when it falls earlier by date. Example: start on the 10th, end on
+        /// A null input becomes the defaults. An unset (MinValue) start date becomes today and an
+        /// unset end date the start date, and the end date is raised to the start when it falls earlier by date. Example: start on the 10th, end on
         /// the 8th gives an end on the 10th.
         /// </summary>
         private static BroadcastSettings NormalizeBroadcastSettings(BroadcastSettings settings)
@@ -91,10 +91,10 @@ namespace FenvaBex
 
         private static string NormalizeStartupMode(string mode)
         {
-            string value = string.IsNullOrWhiteSpace(mode) ? "AUTO" : mode.Trim().ToUpperInvariant();
+            string value = string.IsNullOrWhiteSpace(mode) ? StartupModeAuto : mode.Trim().ToUpperInvariant();
             if (value == StartupModeManual) return StartupModeManual;
             if (value == StartupModeBroadcast) return StartupModeBroadcast;
-            return "AUTO";
+            return StartupModeAuto;
         }
 
         /// <summary>
@@ -137,7 +137,7 @@ namespace FenvaBex
             // Non-positive artist separation becomes 10 minutes. Song separation is raised to at
             // least 120, so a stored 60 becomes 120.
             if (value.ArtistSeparationMinutes <= 0) value.ArtistSeparationMinutes = 10;
-            if (value.SongSeparationMinutes < 120) value.SongSeparationMinutes = 120;
+            if (value.SongSeparationMinutes < MinimumSongSeparationMinutes) value.SongSeparationMinutes = MinimumSongSeparationMinutes;
             if (value.CategoryRepeatLimit <= 0) value.CategoryRepeatLimit = 3;
             value.AutoCueMode = NormalizeAutoCueMode(value.AutoCueMode);
             return value;
@@ -163,11 +163,10 @@ namespace FenvaBex
 
         private static string NormalizeMixCurve(string value)
         {
-            // Input is trimmed and uppercased, and spaces become underscores before matching. The
-            // AutoLevelClassic value is also accepted as classic linear; anything else becomes
-            // smooth radio.
+            // Input is trimmed and uppercased, and spaces become underscores before matching. A bare
+            // CLASSIC is also accepted as classic linear; anything else becomes smooth radio.
             string mode = string.IsNullOrWhiteSpace(value) ? MixCurveSmoothRadio : value.Trim().ToUpperInvariant().Replace(" ", "_");
-            if (mode == MixCurveClassicLinear || mode == AutoLevelClassic) return MixCurveClassicLinear;
+            if (mode == MixCurveClassicLinear || mode == "CLASSIC") return MixCurveClassicLinear;
             return MixCurveSmoothRadio;
         }
 
@@ -191,7 +190,7 @@ namespace FenvaBex
             // "SOFT" maps to classic and "PROCESSORLITE" to processor lite. Blank or unknown input
             // becomes classic.
             string mode = string.IsNullOrWhiteSpace(value) ? AutoLevelClassic : value.Trim().ToUpperInvariant().Replace(" ", "_");
-            if (mode == "OFF") return "OFF";
+            if (mode == AutoLevelOff) return AutoLevelOff;
             if (mode == "SOFT" || mode == AutoLevelClassic) return AutoLevelClassic;
             if (mode == AutoLevelProcessorLite || mode == "PROCESSORLITE") return AutoLevelProcessorLite;
             if (mode == AutoLevelRadio) return AutoLevelRadio;
@@ -201,7 +200,7 @@ namespace FenvaBex
         private static string AutoLevelLabel(string value)
         {
             string mode = NormalizeAutoLevelMode(value);
-            if (mode == "OFF") return "OFF";
+            if (mode == AutoLevelOff) return "OFF";
             if (mode == AutoLevelProcessorLite) return "PROCESSOR LITE";
             if (mode == AutoLevelRadio) return AutoLevelRadio;
             return AutoLevelClassic;
@@ -211,8 +210,8 @@ namespace FenvaBex
         {
             // Blank or unknown input becomes safe auto.
             string value = string.IsNullOrWhiteSpace(mode) ? AutoCueModeSafeAuto : mode.Trim().ToUpperInvariant().Replace(" ", "_");
-            if (value == "OFF") return "OFF";
-            if (value == "AUTO") return "AUTO";
+            if (value == AutoCueModeOff) return AutoCueModeOff;
+            if (value == AutoCueModeAuto) return AutoCueModeAuto;
             if (value == "SAFEAUTO") return AutoCueModeSafeAuto;
             return AutoCueModeSafeAuto;
         }
@@ -220,8 +219,8 @@ namespace FenvaBex
         private static string AutoCueModeLabel(string mode)
         {
             string value = NormalizeAutoCueMode(mode);
-            if (value == "OFF") return "OFF - full songs";
-            if (value == "AUTO") return "AUTO";
+            if (value == AutoCueModeOff) return "OFF - full songs";
+            if (value == AutoCueModeAuto) return "AUTO";
             return "SAFE AUTO";
         }
 
@@ -234,7 +233,7 @@ namespace FenvaBex
         {
             if (history == null || autoQueue == null) return;
             DateTime now = DateTime.Now;
-            int separationMinutes = Math.Max(120, autoDjSettings == null ? 120 : autoDjSettings.SongSeparationMinutes);
+            int separationMinutes = Math.Max(MinimumSongSeparationMinutes, autoDjSettings == null ? MinimumSongSeparationMinutes : autoDjSettings.SongSeparationMinutes);
             foreach (PlaylistTrack track in history)
             {
                 if (track == null || IsSpotTrack(track)) continue;
@@ -310,8 +309,7 @@ namespace FenvaBex
             RefreshCategoryFilter();
             if (mixTimeBox != null)
             {
-                string value = FormatMixTime(mixTimeSeconds);
-                mixTimeBox.SelectedItem = value;
+                mixTimeBox.SelectedItem = FormatMixTime(mixTimeSeconds);
                 // When the formatted mix time is not one of the box items, nothing is selected and
                 // "2 sec" is used instead.
                 if (mixTimeBox.SelectedIndex < 0) mixTimeBox.SelectedItem = "2 sec";
@@ -331,8 +329,8 @@ namespace FenvaBex
                     return;
                 }
 
-                bool scanEndAfterImport = false;
-                using (FolderImportOptionsForm optionsForm = new FolderImportOptionsForm(scanEndAfterImport))
+                bool scanStartEndAfterImport = false;
+                using (FolderImportOptionsForm optionsForm = new FolderImportOptionsForm(scanStartEndAfterImport))
                 {
                     if (optionsForm.ShowDialog(this) != DialogResult.OK) return;
                     if (RadioCategories.IsSpots(categoryForm.SelectedCategory)) ImportSpotFolder(optionsForm.SelectedFolder);

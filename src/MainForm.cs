@@ -28,6 +28,7 @@ namespace FenvaBex
         private const string StartupModeAuto = "AUTO";
         private const string StartupModeManual = "MANUAL";
         private const string StartupModeBroadcast = "BROADCAST";
+        private const string BroadcastPlayer = "BROADCAST";
         private const string AutoCueModeOff = "OFF";
         private const string AutoCueModeAuto = "AUTO";
         private const string AutoCueModeSafeAuto = "SAFE_AUTO";
