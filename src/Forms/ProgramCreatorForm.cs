@@ -13,8 +13,8 @@ namespace FenvaBex.Forms
         private readonly List<ProgramListItem> lists;
         private readonly List<ProgramScheduleItem> schedules;
         private readonly List<string> categories;
-        private ComboBox listBox;
-        private TextBox listName;
+        private ComboBox listChooser;
+        private TextBox listNameBox;
         private DataGridView myListGrid;
         private DataGridView libraryGrid;
         private TextBox searchBox;
@@ -50,7 +50,7 @@ namespace FenvaBex.Forms
             RefreshListChooser();
             // Leaves a current list in every case, chosen in the list chooser, whose selection
             // loads it. With no lists passed in, an empty new one is added to lists.
-            if (lists.Count > 0) listBox.SelectedItem = lists[0]; else NewList(null, EventArgs.Empty);
+            if (lists.Count > 0) listChooser.SelectedItem = lists[0]; else NewList(null, EventArgs.Empty);
             RefreshLibrary();
         }
 
@@ -76,11 +76,11 @@ namespace FenvaBex.Forms
             layout.Controls.Add(new Label { Text = "MY LIST", Dock = DockStyle.Fill, BackColor = Theme.Header, ForeColor = Color.Gold, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(8, 0, 0, 0), Font = new Font("Segoe UI Semibold", 12f, FontStyle.Bold) }, 0, 0);
 
             var listArea = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 3, BackColor = Theme.Panel, Padding = new Padding(0, 6, 0, 4) };
-            listBox = new ComboBox { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList };
-            listBox.SelectedIndexChanged += ListSelectionChanged;
-            listArea.Controls.Add(listBox, 0, 0);
-            listName = new TextBox { Dock = DockStyle.Fill, BackColor = Theme.PanelAlt, ForeColor = Theme.Text, BorderStyle = BorderStyle.FixedSingle };
-            listArea.Controls.Add(listName, 0, 1);
+            listChooser = new ComboBox { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList };
+            listChooser.SelectedIndexChanged += ListSelectionChanged;
+            listArea.Controls.Add(listChooser, 0, 0);
+            listNameBox = new TextBox { Dock = DockStyle.Fill, BackColor = Theme.PanelAlt, ForeColor = Theme.Text, BorderStyle = BorderStyle.FixedSingle };
+            listArea.Controls.Add(listNameBox, 0, 1);
             clockLabel = new Label { Dock = DockStyle.Fill, ForeColor = Theme.AccentOrange, TextAlign = ContentAlignment.MiddleLeft, Font = Theme.SectionFont };
             listArea.Controls.Add(clockLabel, 0, 2);
             layout.Controls.Add(listArea, 0, 1);
@@ -184,18 +184,18 @@ namespace FenvaBex.Forms
 
         private void RefreshListChooser()
         {
-            if (listBox == null) return;
+            if (listChooser == null) return;
             // The current list is remembered because clearing the items resets the selection. It
             // is then matched again by Id, since the items are rebuilt.
             var keep = currentList;
-            listBox.Items.Clear();
-            foreach (var list in lists.OrderBy(list => list.Name)) listBox.Items.Add(list);
-            if (keep != null) listBox.SelectedItem = listBox.Items.Cast<object>().FirstOrDefault(item => ((ProgramListItem)item).Id == keep.Id);
+            listChooser.Items.Clear();
+            foreach (var list in lists.OrderBy(list => list.Name)) listChooser.Items.Add(list);
+            if (keep != null) listChooser.SelectedItem = listChooser.Items.Cast<object>().FirstOrDefault(item => ((ProgramListItem)item).Id == keep.Id);
         }
 
         private void ListSelectionChanged(object sender, EventArgs e)
         {
-            var selected = listBox.SelectedItem as ProgramListItem;
+            var selected = listChooser.SelectedItem as ProgramListItem;
             // A list is reloaded only when the Id differs. Re-selecting the same list after
             // RefreshListChooser therefore keeps the current list object and name box as they are.
             if (selected != null && (currentList == null || selected.Id != currentList.Id)) LoadList(selected);
@@ -206,7 +206,7 @@ namespace FenvaBex.Forms
             currentList = list;
             // Only the name box is reset here. Track edits go straight into the list object, but a
             // typed name reaches the list only when it is saved.
-            listName.Text = list == null ? string.Empty : list.Name;
+            listNameBox.Text = list == null ? string.Empty : list.Name;
             RefreshMyList();
             UpdateClockLabel();
         }
@@ -282,7 +282,7 @@ namespace FenvaBex.Forms
             currentList = new ProgramListItem { Id = NextListId(), Name = "PROGRAM " + DateTime.Now.ToString("dd-MM HH-mm") };
             currentList.Tracks = new List<ProgramTrackItem>();
             lists.Add(currentList);
-            listName.Text = currentList.Name;
+            listNameBox.Text = currentList.Name;
             RefreshListChooser();
             RefreshMyList();
             UpdateClockLabel();
@@ -294,7 +294,7 @@ namespace FenvaBex.Forms
             string chosenName = PromptListName(currentList.Name);
             // A cancelled or blank name leaves the list unchanged.
             if (string.IsNullOrWhiteSpace(chosenName)) return;
-            listName.Text = chosenName;
+            listNameBox.Text = chosenName;
             SaveCurrentList(true);
         }
 
@@ -302,7 +302,7 @@ namespace FenvaBex.Forms
         {
             EnsureCurrentList();
             // A blank name falls back to "PROGRAM " plus the Id, for example "PROGRAM 3".
-            currentList.Name = string.IsNullOrWhiteSpace(listName.Text) ? "PROGRAM " + currentList.Id : listName.Text.Trim();
+            currentList.Name = string.IsNullOrWhiteSpace(listNameBox.Text) ? "PROGRAM " + currentList.Id : listNameBox.Text.Trim();
             RenumberTracks(currentList);
             // Name and numbering are already applied before this check. An empty list still
             // returns false and shows its message even when showMessage is false, which is how
@@ -362,7 +362,7 @@ namespace FenvaBex.Forms
             RefreshListChooser();
             // There is always a current list afterwards, chosen in the list chooser. If none
             // remain, a new empty one is created.
-            if (lists.Count > 0) listBox.SelectedItem = lists[0]; else NewList(null, EventArgs.Empty);
+            if (lists.Count > 0) listChooser.SelectedItem = lists[0]; else NewList(null, EventArgs.Empty);
         }
 
         private void SaveAndClose(object sender, EventArgs e)
@@ -378,7 +378,7 @@ namespace FenvaBex.Forms
             if (currentList != null) return;
             currentList = new ProgramListItem { Id = NextListId(), Name = "PROGRAM " + DateTime.Now.ToString("dd-MM HH-mm"), Tracks = new List<ProgramTrackItem>() };
             lists.Add(currentList);
-            listName.Text = currentList.Name;
+            listNameBox.Text = currentList.Name;
             RefreshListChooser();
         }
 

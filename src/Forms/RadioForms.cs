@@ -207,7 +207,7 @@ namespace FenvaBex.Forms
                 return "ALL";
             }
             List<string> days = DaysForRule(rule).Select(day => day.ToString().ToUpperInvariant()).ToList();
-            // If no token parses, this also shows "ALL". Example: "1, fri" gives "MONDAY, FRIDAY".
+            // If no token parses, this also shows "ALL". Example: "1, friday" gives "MONDAY, FRIDAY".
             return days.Count == 0 ? "ALL" : string.Join(", ", days.ToArray());
         }
 
@@ -399,15 +399,15 @@ namespace FenvaBex.Forms
         private NumericUpDown AddNumber(TableLayoutPanel table, string labelText, int row, int minimum, int maximum)
         {
             AddLabel(table, labelText, row);
-            NumericUpDown value = new NumericUpDown();
-            value.Dock = DockStyle.Left;
-            value.Width = 110;
-            value.Minimum = minimum;
-            value.Maximum = maximum;
-            value.BackColor = Theme.PanelAlt;
-            value.ForeColor = Theme.Text;
-            table.Controls.Add(value, 1, row);
-            return value;
+            NumericUpDown numberBox = new NumericUpDown();
+            numberBox.Dock = DockStyle.Left;
+            numberBox.Width = 110;
+            numberBox.Minimum = minimum;
+            numberBox.Maximum = maximum;
+            numberBox.BackColor = Theme.PanelAlt;
+            numberBox.ForeColor = Theme.Text;
+            table.Controls.Add(numberBox, 1, row);
+            return numberBox;
         }
 
         internal static void AddLabel(TableLayoutPanel table, string text, int row)

@@ -14,7 +14,7 @@ namespace FenvaBex.Forms
             StartPosition = FormStartPosition.CenterScreen;
             FormBorderStyle = FormBorderStyle.None;
             ClientSize = new Size(680, 430);
-            BackColor = System.Drawing.Color.FromArgb(6, 17, 31);
+            BackColor = Theme.Window;
             ShowInTaskbar = false;
             TopMost = true;
 
@@ -51,7 +51,7 @@ namespace FenvaBex.Forms
             Panel divider = new Panel();
             divider.Dock = DockStyle.Fill;
             divider.Height = 3;
-            divider.BackColor = System.Drawing.Color.FromArgb(46, 169, 223);
+            divider.BackColor = Theme.Accent;
             // The divider is docked, so the row height minus these margins sets its size. That
             // gives 24 - 7 - 14 = 3 pixels high and 624 - 220 = 404 pixels wide.
             divider.Margin = new Padding(110, 7, 110, 14);
@@ -78,8 +78,7 @@ namespace FenvaBex.Forms
 
         private static Image LoadLogo()
         {
-            string base_path = AppDomain.CurrentDomain.BaseDirectory;
-            string path = Path.Combine(base_path, "AIR-PLAY-LOGO.ico.png");
+            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AIR-PLAY-LOGO.ico.png");
             if (!File.Exists(path)) return null;
 
             using (Image image = Image.FromFile(path))

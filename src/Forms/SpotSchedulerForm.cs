@@ -223,8 +223,8 @@ namespace FenvaBex.Forms
             defaultMinuteBox.Left = 700;
             defaultMinuteBox.Top = 7;
             defaultMinuteBox.Width = 100;
-            // A new default minute overwrites Minute on every row. The loading flag keeps LoadRows
-            // from triggering this.
+            // A new default minute overwrites Minute on every row. The loading flag keeps
+            // LoadBottomControls from triggering this.
             defaultMinuteBox.SelectedIndexChanged += delegate
             {
                 if (loading)
@@ -320,7 +320,7 @@ namespace FenvaBex.Forms
             Controls.Add(buttons);
             Controls.Add(top);
 
-            LoadRows();
+            LoadBottomControls();
             RefreshScheduleGrid();
         }
 
@@ -361,7 +361,7 @@ namespace FenvaBex.Forms
         /// The bottom controls show the first row's values. With no rows they show minute 0, wait 1
         /// and unchecked.
         /// </summary>
-        private void LoadRows()
+        private void LoadBottomControls()
         {
             loading = true;
             defaultMinuteBox.SelectedItem = scheduleRows.Count > 0 ? AsMinute(scheduleRows[0].Minute) : "0";
@@ -520,12 +520,12 @@ namespace FenvaBex.Forms
         private static string AsMinute(object value)
         {
             string text = Convert.ToString(value);
-            int selected = 0;
-            int.TryParse(text, out selected);
-            selected = ((selected / 4) * 4);
-            if (selected < 0) selected = 0;
-            if (selected > 60) selected = 60;
-            return selected.ToString();
+            int minute = 0;
+            int.TryParse(text, out minute);
+            minute = ((minute / 4) * 4);
+            if (minute < 0) minute = 0;
+            if (minute > 60) minute = 60;
+            return minute.ToString();
         }
 
         private static string AsZeroOne(object value)

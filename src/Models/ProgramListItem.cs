@@ -12,7 +12,7 @@ namespace FenvaBex.Models
         public List<ProgramTrackItem> Tracks { get; set; } = new List<ProgramTrackItem>();
 
         /// <summary>
-        /// ProgramCreatorForm adds the lists themselves to its list box, which shows this text.
+        /// ProgramCreatorForm adds the lists themselves to its list chooser, which shows this text.
         /// </summary>
         public override string ToString()
         {

@@ -137,7 +137,7 @@ namespace FenvaBex.Tests
             using (ProgramCreatorForm form = new ProgramCreatorForm(null, null, new[] { list }, null))
             {
                 form.Show();
-                Assert.Same(form.ProgramLists[0], Priv.Get<ComboBox>(form, "listBox").SelectedItem);
+                Assert.Same(form.ProgramLists[0], Priv.Get<ComboBox>(form, "listChooser").SelectedItem);
                 DataGridView grid = Priv.Get<DataGridView>(form, "myListGrid");
                 grid.CurrentCell = grid.Rows[0].Cells[0];
                 Ui.Click(form, "DOWN");
