@@ -421,13 +421,13 @@ namespace FenvaBex.Audio
                 return this.broadcastHelper.GetMode();
             }
 
-            object streamControl;
-            if (this.streamPlayers.TryGetValue(player, out streamControl))
+            object streamPlayer;
+            if (this.streamPlayers.TryGetValue(player, out streamPlayer))
             {
                 // Windows Media Player states are mapped as follows: 3 is playing, 6 and 9 are
                 // buffering, 2 is paused, and 1, 8 and 10 are stopped. Any other state is reported
                 // as "stream".
-                int state = GetComIntProperty(streamControl, "playState");
+                int state = GetComIntProperty(streamPlayer, "playState");
                 if (state == 3)
                 {
                     return "playing";

@@ -43,8 +43,7 @@ namespace FenvaBex.Services
         /// </summary>
         public void RandomizeSongStart(int songCount)
         {
-            int count = Math.Max(1, songCount);
-            songIndex = random.Next(0, count);
+            songIndex = random.Next(0, Math.Max(1, songCount));
         }
 
         public void Refill(

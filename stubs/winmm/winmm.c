@@ -225,7 +225,7 @@ static int tokenize(char *text, char **tokens, int *count)
     return 0;
 }
 
-static int parse_ms(const char *text, long *value)
+static int parse_nonnegative(const char *text, long *value)
 {
     char *end;
     errno = 0;
@@ -339,7 +339,7 @@ static int play(struct device *dev, char **tokens, int count)
         {
             return MCIERR_MISSING_PARAMETER;
         }
-        int error = parse_ms(tokens[i + 1], target);
+        int error = parse_nonnegative(tokens[i + 1], target);
         if (error != 0)
         {
             return error;
@@ -374,7 +374,7 @@ static int seek(struct device *dev, char **tokens, int count)
     }
     else
     {
-        int error = parse_ms(tokens[3], &position);
+        int error = parse_nonnegative(tokens[3], &position);
         if (error != 0)
         {
             return error;
@@ -497,7 +497,7 @@ static int run(char **tokens, int count, uint16_t *ret, int size)
             return MCIERR_UNRECOGNIZED_KEYWORD;
         }
         long volume;
-        int error = parse_ms(tokens[4], &volume);
+        int error = parse_nonnegative(tokens[4], &volume);
         if (error != 0)
         {
             return error;
